@@ -23,5 +23,10 @@ public enum ConnectionStatus
     /// <summary>
     /// Disconnected. Queue service disconnected
     /// </summary>
-    Disconnected = 3
+    Disconnected = 3,
+
+    /// <summary>
+    /// Reconnecting. The link dropped and is being retried
+    /// </summary>
+    Reconnecting = 4
 }

@@ -1,6 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
-using Jalvolor.HttpTransport;
+using Localtonet.HttpTransport;
 
 namespace PrireVel.Networking;
 

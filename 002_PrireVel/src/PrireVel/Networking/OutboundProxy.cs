@@ -73,7 +73,7 @@ public static class OutboundProxy
                 var proxy = pinRoute ? fixedProxy : fixedProxy ?? Select(context.DnsEndPoint.Host, scheme);
                 if (proxy is not null)
                     return await ProxyConnector.ConnectAsync(socket, proxy, context.DnsEndPoint.Host,
-                        context.DnsEndPoint.Port, token, source, pinned: true, nativeConnect).ConfigureAwait(false);
+                        context.DnsEndPoint.Port, token, source, ownsSocket: true, nativeConnect).ConfigureAwait(false);
                 if (nativeConnect is not null)
                     await nativeConnect(socket, context.DnsEndPoint.Host, context.DnsEndPoint.Port, token).ConfigureAwait(false);
                 else await ConnectDirectAsync(socket, context.DnsEndPoint.Host, context.DnsEndPoint.Port, token, source).ConfigureAwait(false);
@@ -146,7 +146,7 @@ public static class OutboundProxy
             catch (Exception) when (!token.IsCancellationRequested && !socket.Connected)
             {
                 var fallback = await HttpTransportRouting.GetAsync(
-                    host, token, preferHttps: true, gatewayHost: gatewayHost,
+                    host, token, allowDirect: true, gatewayHost: gatewayHost,
                     endpoint: endpoint, nativeConnect: nativeConnect,
                     localAddress: localAddress).ConfigureAwait(false);
                 if (fallback?.Capabilities is { Tcp: true })
@@ -179,7 +179,7 @@ public static class OutboundProxy
         // socket.
         await using var stream = await ProxyConnector.ConnectAsync(
             socket, proxy, host, port, token,
-            Configuration.SourceFor(host, "tcp"), pinned: false, nativeConnect).ConfigureAwait(false);
+            Configuration.SourceFor(host, "tcp"), ownsSocket: false, nativeConnect).ConfigureAwait(false);
     }
 
     private static async Task ConnectHttpSocketAsync(
@@ -221,7 +221,7 @@ public static class OutboundProxy
             if (proxy is not null)
                 stream = await ProxyConnector.ConnectAsync(upstream, proxy, host, port,
                     connectToken, Configuration.SourceFor(host, "tcp"),
-                    pinned: true, nativeConnect).ConfigureAwait(false);
+                    ownsSocket: true, nativeConnect).ConfigureAwait(false);
             else
             {
                 if (nativeConnect is not null) await nativeConnect(upstream, host, port, connectToken).ConfigureAwait(false);

@@ -318,7 +318,7 @@ public static class ProxyConnector
     }
 }
 
-public static class ProxyDiagnostics
+public static partial class ProxyDiagnostics
 {
     private static Action<string>? sink;
     private static readonly object Gate = new();
@@ -394,9 +394,9 @@ public static class ProxyDiagnostics
     private static string HttpTransportError(IOException error)
     {
         // These data keys are read exactly as written; they come from a separate HTTP transport.
-        var operation = error.Data["Jalvolor.HttpTransport.Operation"] as string;
+        var operation = error.Data["Localtonet.HttpTransport.Operation"] as string;
         if (operation is "open" or "download" or "upload" or "half-close" &&
-            error.Data["Jalvolor.HttpTransport.StatusCode"] is int status &&
+            error.Data["Localtonet.HttpTransport.StatusCode"] is int status &&
             status is >= 100 and <= 599)
             return $"HTTPS transport {operation} failed: HTTP {status}";
         return "I/O failure";

@@ -1,7 +1,7 @@
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
-using Jalvolor.HttpTransport;
+using Localtonet.HttpTransport;
 
 namespace PrireVel.Networking;
 

@@ -95,7 +95,7 @@ internal static class ProxyTunnelRouting
         // An HTTP proxy cannot relay UDP, so in Auto mode an HTTPS gateway is tried first.
         if (mode == HttpTransportMode.Https || (mode == HttpTransportMode.Auto && proxy?.Scheme is "http" or "https"))
         {
-            var route = await HttpTransportRouting.GetAsync(tunnel.ConnectionInfo.Host, token, true, gatewayHost: GatewayHost(tunnel), preference: tunnel.HttpTransport, connector: WifiSplitRouting.NativeConnector(tunnel), localTarget: WifiSplitRouting.NativeAddress(tunnel)).ConfigureAwait(false);
+            var route = await HttpTransportRouting.GetAsync(tunnel.ConnectionInfo.Host, token, true, gatewayHost: GatewayHost(tunnel), endpoint: tunnel.HttpTransport, nativeConnect: WifiSplitRouting.NativeConnector(tunnel), localAddress: WifiSplitRouting.NativeAddress(tunnel)).ConfigureAwait(false);
             if (route?.Capabilities.Udp == true)
             {
                 try { return await StartHttpBridgeAsync(state, kind, port, route, token).ConfigureAwait(false); }
@@ -141,7 +141,7 @@ internal static class ProxyTunnelRouting
                 return udp;
             }, async ct =>
             {
-                var route = await HttpTransportRouting.GetAsync(tunnel.ConnectionInfo.Host, ct, true, gatewayHost: GatewayHost(tunnel), preference: tunnel.HttpTransport, connector: WifiSplitRouting.NativeConnector(tunnel), localTarget: WifiSplitRouting.NativeAddress(tunnel)).ConfigureAwait(false);
+                var route = await HttpTransportRouting.GetAsync(tunnel.ConnectionInfo.Host, ct, true, gatewayHost: GatewayHost(tunnel), endpoint: tunnel.HttpTransport, nativeConnect: WifiSplitRouting.NativeConnector(tunnel), localAddress: WifiSplitRouting.NativeAddress(tunnel)).ConfigureAwait(false);
                 return route?.Capabilities.Udp == true ? await route.OpenAsync("udp", port, ct).ConfigureAwait(false) : null;
             }, token).ConfigureAwait(false);
             state.Bridges[kind] = bridge;
@@ -158,7 +158,7 @@ internal static class ProxyTunnelRouting
         catch (Exception) when (!token.IsCancellationRequested && mode == HttpTransportMode.Auto)
         {
             // HTTPS datagrams replace only this carrier's route.
-            var route = await HttpTransportRouting.GetAsync(tunnel.ConnectionInfo.Host, token, true, gatewayHost: GatewayHost(tunnel), preference: tunnel.HttpTransport, connector: WifiSplitRouting.NativeConnector(tunnel), localTarget: WifiSplitRouting.NativeAddress(tunnel)).ConfigureAwait(false);
+            var route = await HttpTransportRouting.GetAsync(tunnel.ConnectionInfo.Host, token, true, gatewayHost: GatewayHost(tunnel), endpoint: tunnel.HttpTransport, nativeConnect: WifiSplitRouting.NativeConnector(tunnel), localAddress: WifiSplitRouting.NativeAddress(tunnel)).ConfigureAwait(false);
             if (route?.Capabilities.Udp != true) throw;
             return await StartHttpBridgeAsync(state, kind, port, route, token).ConfigureAwait(false);
         }
@@ -191,7 +191,7 @@ internal static class ProxyTunnelRouting
             if (state.HttpKinds.ContainsKey(kind)) return true;
             var port = kind == "kcp" ? state.KcpPort : state.QuicPort;
             if (port <= 0) return false;
-            var route = await HttpTransportRouting.GetAsync(info.Host, token, true, gatewayHost: GatewayHost(tunnel), preference: tunnel.HttpTransport, connector: WifiSplitRouting.NativeConnector(tunnel), localTarget: WifiSplitRouting.NativeAddress(tunnel)).ConfigureAwait(false);
+            var route = await HttpTransportRouting.GetAsync(info.Host, token, true, gatewayHost: GatewayHost(tunnel), endpoint: tunnel.HttpTransport, nativeConnect: WifiSplitRouting.NativeConnector(tunnel), localAddress: WifiSplitRouting.NativeAddress(tunnel)).ConfigureAwait(false);
             if (route?.Capabilities.Udp != true) return false;
             var local = await StartHttpBridgeAsync(state, kind, port, route, token).ConfigureAwait(false);
             if (kind == "kcp") { info.KcpHostOverride = local!.Address.ToString(); info.KcpPort = local.Port; }

@@ -1,6 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
-using Org.BouncyCastle.Vless.Tls;
+using Org.BouncyCastle.Tls;
 using VlessServer.Configuration;
 using VlessServer.Reality;
 using VlessServer.Utilities;
@@ -200,7 +200,7 @@ public class RealityServer : IDisposable
             await VlessConnection.ProcessVlessStreamAsync(bufferedStream, networkStream, clientIp, _options, _logger, ct);
         }
         catch (OperationCanceledException) { }
-        catch (Org.BouncyCastle.Vless.Tls.TlsFatalAlert ta)
+        catch (Org.BouncyCastle.Tls.TlsFatalAlert ta)
         {
             _logger.Debug($"Reality TLS error from {clientIp}: alert={ta.AlertDescription}");
         }

@@ -51,7 +51,7 @@ public class VlessRequestHeader
             var cmd = (VlessCommand)rawBuffer[commandOffset];
             if (cmd != VlessCommand.Mux)
             {
-                if (cmd != VlessCommand.TCP && cmd != VlessCommand.UDP)
+                if (cmd != VlessCommand.Tcp && cmd != VlessCommand.Udp)
                     throw new InvalidOperationException($"Unknown VLESS command: {(byte)cmd}");
 
                 // Port (2) and address type (1) follow the command, so addrOff is the first

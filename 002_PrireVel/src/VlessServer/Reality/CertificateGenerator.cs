@@ -1,12 +1,12 @@
-using Org.BouncyCastle.Vless.Asn1.Sec;
-using Org.BouncyCastle.Vless.Asn1.X509;
-using Org.BouncyCastle.Vless.Crypto;
-using Org.BouncyCastle.Vless.Crypto.Generators;
-using Org.BouncyCastle.Vless.Crypto.Operators;
-using Org.BouncyCastle.Vless.Crypto.Parameters;
-using Org.BouncyCastle.Vless.Math;
-using Org.BouncyCastle.Vless.Security;
-using Org.BouncyCastle.Vless.X509;
+using Org.BouncyCastle.Asn1.Sec;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 
 namespace VlessServer.Reality;
 

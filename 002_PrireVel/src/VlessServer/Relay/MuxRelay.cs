@@ -188,7 +188,7 @@ namespace VlessServer.Relay
                         offset = frameEnd;
                         newSession = new MuxSession(
                             sessionId, host, port, isUdp: network == 0x02,
-                            upstreamEnabled:
+                            resolveLocally:
                             _options?.ProxyEgress == null);
                         // A reused session id disposes whatever session held it before the new one
                         // is stored, so the id never maps to two live sessions.

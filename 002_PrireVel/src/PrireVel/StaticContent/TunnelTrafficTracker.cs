@@ -1,0 +1,30 @@
+using System.Collections.Concurrent;
+
+namespace PrireVel.StaticContent;
+
+/// <summary>
+/// Bytes relayed per tunnel since the last report.
+/// </summary>
+public static class TunnelTrafficTracker
+{
+    private sealed class Counter
+    {
+        internal long Upload;
+        internal long Download;
+    }
+
+    private static readonly ConcurrentDictionary<Guid, Counter> counters = new();
+
+    public static void RecordBytes(Guid tunnelId, long upload, long download)
+    {
+        var counter = counters.GetOrAdd(tunnelId, static _ => new Counter());
+        if (upload != 0) Interlocked.Add(ref counter.Upload, upload);
+        if (download != 0) Interlocked.Add(ref counter.Download, download);
+    }
+
+    /// <summary>Returns the bytes recorded since the previous call and starts counting anew.</summary>
+    public static (long Upload, long Download) Drain(Guid tunnelId)
+        => counters.TryGetValue(tunnelId, out var counter)
+            ? (Interlocked.Exchange(ref counter.Upload, 0), Interlocked.Exchange(ref counter.Download, 0))
+            : (0, 0);
+}
