@@ -17,6 +17,11 @@ internal static class Program
     /// </summary>
     static ManualResetEvent quitEvent = new ManualResetEvent(false);
 
+    /// <summary>
+    /// Held for the whole run, so the one-instance-per-token check stays in force.
+    /// </summary>
+    static Mutex runOnce;
+
     static async Task<int> Main(string[] args)
     {
         if (CliHelp.HandleHelp(args))
@@ -68,7 +73,15 @@ internal static class Program
         {
             if (!string.IsNullOrWhiteSpace(netName) && !string.IsNullOrWhiteSpace(ip))
             {
-                CommonService.SetGlobalIp(netName, ip);
+                try
+                {
+                    CommonService.SetGlobalIp(netName, ip);
+                }
+                catch (ArgumentException ex)
+                {
+                    AnsiConsole.MarkupLine($"[red]{Markup.Escape(ex.Message)}[/]");
+                    return 1;
+                }
             }
         }
 
@@ -79,6 +92,16 @@ internal static class Program
             Console.WriteLine(new string('-', 50));
             await Task.Delay(5000);
             return 0;
+        }
+
+        try
+        {
+            ProxySettings.Apply(arguments);
+        }
+        catch (ArgumentException ex)
+        {
+            AnsiConsole.MarkupLine($"[red]{Markup.Escape(ex.Message)}[/]");
+            return 1;
         }
 
         string token = string.Empty;
@@ -126,6 +149,12 @@ internal static class Program
         while (string.IsNullOrWhiteSpace(token) || token.Length != 33)
         {
             AnsiConsole.MarkupLine("[red]Wrong Token![/] [blue] Go ==> https://localtonet.com[/]");
+            // Without console input the prompt cannot be answered, so asking again would loop.
+            if (!AnsiConsole.Profile.Capabilities.Interactive)
+            {
+                AnsiConsole.MarkupLine("[red]No console to ask for a token: pass authtoken <token>.[/]");
+                return 1;
+            }
             token = AskToken();
         }
 
@@ -194,13 +223,15 @@ internal static class Program
                     safeFileName = safeFileName.Replace(c, '_');
                 }
 
-                var runOnce = new Mutex(false, safeFileName);
+                runOnce = new Mutex(false, safeFileName);
 
                 // A timeout of 0 makes this wait non-blocking.
                 if (!runOnce.WaitOne(0, true))
                 {
                     AnsiConsole.MarkupLine("[red]This token is used in another localtonet application![/]");
-                    Console.ReadKey();
+                    if (!Console.IsInputRedirected)
+                        Console.ReadKey();
+                    return 1;
                 }
                 else
                 {
@@ -302,7 +333,7 @@ internal static class Program
             {
 
                 ApplicationSettings.Default.AuthToken = null;
-                ApplicationSettings.Default.AuthToken = AnsiConsole.Prompt(
+                token = ApplicationSettings.Default.AuthToken = AnsiConsole.Prompt(
                             new TextPrompt<string>(
                                 $"Please Enter AuthToken").PromptStyle("red"));
             }

@@ -542,6 +542,8 @@ namespace NorvoRio
                     _console.WriteLine($"{now()} OPEN    {label} [Admin rights required]");
                 else
                     _console.WriteLine($"{now()} OPEN    {label} [{tuntapTransfer.Status}]");
+                // Seeded like the tunnels, so the first pass does not report the VPN as ADDED too.
+                openNow["VPN"] = label;
             }
             if (tunnels == null) return;
 

@@ -1,0 +1,140 @@
+// Stand-in for the tunnel service's server, which cannot be had here: the control API
+// (getsocketservers) and the /socket control WebSocket, driven by a JSON file that lists the
+// tokens it accepts and, per token, what it sends after sign-in.
+//
+//   dotnet run --project stubs/TunnelServer -- [config.json] --urls http://127.0.0.1:7300
+//   curl -X POST http://127.0.0.1:7300/admin/tunnels/<UserDomainGuidId>/stop
+using System.Collections.Concurrent;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+var configPath = args.FirstOrDefault(a => a.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
+    ?? Path.Combine(AppContext.BaseDirectory, "tunnelserver.json");
+var config = JsonNode.Parse(File.ReadAllText(configPath))!.AsObject();
+var sessions = new ConcurrentDictionary<string, ControlSession>();
+
+var builder = WebApplication.CreateBuilder(args.Where(a => a != configPath).ToArray());
+builder.Logging.SetMinimumLevel(LogLevel.Warning);
+var app = builder.Build();
+app.UseWebSockets();
+
+app.MapGet("/api/getsocketservers", () => Results.Json(new[] { (string?)config["ControlHost"] ?? "127.0.0.1" }));
+
+app.Map("/socket", async context =>
+{
+    if (!context.WebSockets.IsWebSocketRequest)
+    {
+        context.Response.StatusCode = StatusCodes.Status400BadRequest;
+        return;
+    }
+    using var socket = await context.WebSockets.AcceptWebSocketAsync();
+    // Sessions end with the server, so clients see the link drop at once.
+    using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, app.Lifetime.ApplicationStopping);
+    await new ControlSession(socket, config, sessions).RunAsync(lifetime.Token);
+});
+
+app.MapPost("/admin/tunnels/{id:guid}/stop", async (Guid id) =>
+{
+    foreach (var session in sessions.Values)
+        if (await session.StopTunnelAsync(id))
+            return Results.Ok();
+    return Results.NotFound();
+});
+
+app.Run();
+
+/// <summary>
+/// One client's control connection: messages are text frames holding {"Method","Data"}, Data
+/// being JSON text.
+/// </summary>
+sealed class ControlSession(WebSocket socket, JsonObject config, ConcurrentDictionary<string, ControlSession> sessions)
+{
+    private readonly SemaphoreSlim sending = new(1, 1);
+    private JsonObject? account;
+
+    public async Task RunAsync(CancellationToken token)
+    {
+        string? authToken = null;
+        try
+        {
+            await foreach (var (method, data) in ReceiveAsync(token))
+            {
+                Console.WriteLine($"<- {method} {data}");
+                if (method != "Auth")
+                    continue;
+                authToken = (string?)JsonNode.Parse(data)?["Token"];
+                account = authToken is null ? null : config["Tokens"]?[authToken]?.AsObject();
+                if (account is null)
+                {
+                    await SendAsync("AuthFailed", new JsonObject { ["Message"] = "Invalid auth token." }, token);
+                    await socket.CloseAsync(WebSocketCloseStatus.PolicyViolation, "auth failed", token);
+                    return;
+                }
+                sessions[authToken!] = this;
+                var version = (string?)JsonNode.Parse(data)?["Version"];
+                await SendAsync("UserInfo", new JsonObject
+                {
+                    ["AuthTokenName"] = account["AuthTokenName"]?.DeepClone(),
+                    ["Subscription"] = account["Subscription"]?.DeepClone(),
+                    ["NeedUpdate"] = Version.TryParse(version, out var current) && Version.TryParse((string?)config["LatestVersion"], out var latest) && current < latest,
+                    ["ServerCapabilities"] = config["ServerCapabilities"]?.DeepClone(),
+                    ["RequestLogBroker"] = config["RequestLogBroker"]?.DeepClone()
+                }, token);
+                foreach (var tunnel in account["Tunnels"]?.AsArray() ?? [])
+                    await SendAsync("StartTunnel", tunnel!, token);
+            }
+        }
+        catch (Exception ex) when (ex is WebSocketException or OperationCanceledException)
+        {
+        }
+        finally
+        {
+            if (authToken != null)
+                sessions.TryRemove(new KeyValuePair<string, ControlSession>(authToken, this));
+        }
+    }
+
+    /// <summary>Tells the client to stop a tunnel of this session; false when it has none with that id.</summary>
+    public async Task<bool> StopTunnelAsync(Guid id)
+    {
+        var owned = account?["Tunnels"]?.AsArray().Any(t => (Guid?)t?["UserDomainGuidId"] == id) == true;
+        if (owned)
+            await SendAsync("StopTunnel", new JsonObject { ["UserDomainGuidId"] = id }, CancellationToken.None);
+        return owned;
+    }
+
+    private async Task SendAsync(string method, JsonNode data, CancellationToken token)
+    {
+        var frame = JsonSerializer.SerializeToUtf8Bytes(new { Method = method, Data = data.ToJsonString() });
+        await sending.WaitAsync(token);
+        try
+        {
+            await socket.SendAsync(frame, WebSocketMessageType.Text, true, token);
+        }
+        finally
+        {
+            sending.Release();
+        }
+        Console.WriteLine($"-> {method}");
+    }
+
+    private async IAsyncEnumerable<(string Method, string Data)> ReceiveAsync([System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken token)
+    {
+        var buffer = new byte[65536];
+        var message = new MemoryStream();
+        while (socket.State == WebSocketState.Open)
+        {
+            var result = await socket.ReceiveAsync(buffer, token);
+            if (result.MessageType == WebSocketMessageType.Close)
+                yield break;
+            message.Write(buffer, 0, result.Count);
+            if (!result.EndOfMessage)
+                continue;
+            var node = JsonNode.Parse(Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length));
+            message.SetLength(0);
+            yield return ((string?)node?["Method"] ?? "", (string?)node?["Data"] ?? "");
+        }
+    }
+}
