@@ -104,6 +104,10 @@ internal static class Program
             return 1;
         }
 
+        // The saved token lives under the local application data folder, which a new account may
+        // not have yet; without it the settings have no path to load from or save to.
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
+
         string token = string.Empty;
 
         if (!arguments.TryGetValue("authtoken", out token) && !arguments.TryGetValue("--authtoken", out token))
