@@ -49,8 +49,9 @@ public class LocaltonetClient
     public void Stop()
     {
         stopping.Cancel();
-        SocketClientToWeb.Client?.Stop();
         StopTunnels();
+        SocketClientToWeb.Client?.Stop();
+        SocketClientToWeb.Client = null;
         ConnectionStatus = ConnectionStatus.Disconnected;
     }
 
@@ -202,9 +203,9 @@ public class LocaltonetClient
         {
             SocketClientToWeb.Send("TunnelStatus", JsonConvert.SerializeObject(new { tunnel.UserDomainGuidId, tunnel.TunnelStatus }));
         }
-        catch (InvalidOperationException)
+        catch (Exception)
         {
-            // No live connection: the server asks again after the next sign-in.
+            // No live connection: the server sends the tunnels again after the next sign-in.
         }
     }
 
