@@ -53,6 +53,16 @@ public class ConsoleProgramTests : IDisposable
     }
 
     [Fact]
+    public async Task A_token_given_once_is_saved_for_the_next_run()
+    {
+        using (var first = ProgramRunner.Start(home, null, "--authtoken", ProgramRunner.Token))
+            await first.WaitForAsync("headless log");
+        using var second = ProgramRunner.Start(home, null);
+        await second.WaitForAsync("headless log");
+        Assert.DoesNotContain("Wrong Token", second.Text);
+    }
+
+    [Fact]
     public async Task A_second_run_with_the_same_token_ends()
     {
         using var first = ProgramRunner.Start(home, null, "--authtoken", ProgramRunner.Token);

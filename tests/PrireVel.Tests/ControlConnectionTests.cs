@@ -75,6 +75,29 @@ public class ControlConnectionTests : IDisposable
     }
 
     [Fact]
+    public async Task The_control_connection_follows_the_proxy_option()
+    {
+        var proxyPort = TestServers.FreePort();
+        var proxyConfig = Path.Combine(home, "tinyproxy.conf");
+        var proxyLog = Path.Combine(home, "tinyproxy.log");
+        File.WriteAllText(proxyConfig, $"Port {proxyPort}\nListen 127.0.0.1\nAllow 127.0.0.1\nBasicAuth user pass\nLogLevel Connect\nLogFile \"{proxyLog}\"\n");
+        var tinyproxy = await TestServers.StartAsync("tinyproxy", proxyPort, "-d", "-c", proxyConfig);
+        var (server, api) = await ProgramRunner.StartServerAsync(config);
+        try
+        {
+            using var client = ProgramRunner.Start(home, Environment(api), "--authtoken", ProgramRunner.Token,
+                "--proxy", $"http://127.0.0.1:{proxyPort}", "--proxy-user", "user:pass");
+            await client.WaitForAsync("AuthTokenName loaded: test-token");
+            Assert.Contains($"CONNECT {new Uri(api).Authority} HTTP/1.1", File.ReadAllText(proxyLog));
+        }
+        finally
+        {
+            server.Dispose();
+            tinyproxy.Stop();
+        }
+    }
+
+    [Fact]
     public async Task A_wrong_token_ends_with_the_servers_message()
     {
         var (server, api) = await ProgramRunner.StartServerAsync(config);
