@@ -18,6 +18,7 @@ namespace NorvoRio.Services
             if (arguments.TryGetValue("--net", out var netName) && arguments.TryGetValue("--ip", out var ip)
                 && !string.IsNullOrWhiteSpace(netName) && !string.IsNullOrWhiteSpace(ip))
                 CommonService.SetGlobalIp(netName, ip);
+            ProxySettings.Apply(arguments);
             if (!arguments.TryGetValue("authtoken", out var token) && !arguments.TryGetValue("--authtoken", out token))
                 throw new InvalidOperationException("The service needs --authtoken.");
 

@@ -21,10 +21,4 @@ public static class TunnelTrafficTracker
         if (upload != 0) Interlocked.Add(ref counter.Upload, upload);
         if (download != 0) Interlocked.Add(ref counter.Download, download);
     }
-
-    /// <summary>Returns the bytes recorded since the previous call and starts counting anew.</summary>
-    public static (long Upload, long Download) Drain(Guid tunnelId)
-        => counters.TryGetValue(tunnelId, out var counter)
-            ? (Interlocked.Exchange(ref counter.Upload, 0), Interlocked.Exchange(ref counter.Download, 0))
-            : (0, 0);
 }
