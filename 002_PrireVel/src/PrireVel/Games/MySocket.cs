@@ -21,6 +21,7 @@ public static class MySocket
         // A receive may start before the first send, so the socket is always bound.
         if (!socket.IsBound)
             socket.Bind(new IPEndPoint(socket.AddressFamily == AddressFamily.InterNetwork ? IPAddress.Any : IPAddress.IPv6Any, 0));
+        // The client's own socket is closed, not left to the finalizer, when it is replaced.
         var udp = new UdpClient();
         udp.Client.Dispose();
         udp.Client = socket;
@@ -28,7 +29,13 @@ public static class MySocket
     }
 
     public static TcpClient GetTcpClient(Guid? tunnelId, AddressFamily? family = null)
-        => new() { Client = GetSocket(tunnelId, family) };
+    {
+        var socket = GetSocket(tunnelId, family);
+        var tcp = new TcpClient();
+        tcp.Client.Dispose();
+        tcp.Client = socket;
+        return tcp;
+    }
 
     private static Socket Create(Guid? tunnelId, SocketType type, ProtocolType protocol, AddressFamily? family)
     {
