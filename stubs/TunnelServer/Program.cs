@@ -1,6 +1,6 @@
 // Stand-in for the tunnel service's server, which cannot be had here: the control API
-// (getsocketservers) and the /socket control WebSocket, driven by a JSON file that lists the
-// tokens it accepts and, per token, what it sends after sign-in.
+// (getsocketservers), the /socket control WebSocket and the tunnel relay (Relay.cs), driven by a
+// JSON file that lists the tokens it accepts and, per token, the tunnels it sends after sign-in.
 //
 //   dotnet run --project stubs/TunnelServer -- [config.json] --urls http://127.0.0.1:7300
 //   curl -X POST http://127.0.0.1:7300/admin/tunnels/<UserDomainGuidId>/stop
@@ -19,6 +19,7 @@ var builder = WebApplication.CreateBuilder(args.Where(a => a != configPath).ToAr
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 app.UseWebSockets();
+new TunnelRelay(config).Start(app.Lifetime.ApplicationStopping);
 
 app.MapGet("/api/getsocketservers", () => Results.Json(new[] { (string?)config["ControlHost"] ?? "127.0.0.1" }));
 

@@ -26,14 +26,16 @@ public class LocaltonetClient
     private readonly CancellationTokenSource stopping = new();
     private readonly ConcurrentDictionary<Guid, CancellationTokenSource> tunnels = new();
     private TunnelBackendSession? pools;
-    private string authToken = "";
 
     public static ConnectionStatus ConnectionStatus { get; private set; } = ConnectionStatus.NotStarted;
+
+    /// <summary>The signed-in token; the acceptors name it in their hello to the relay.</summary>
+    internal static string AuthToken { get; private set; } = "";
 
     /// <summary>Starts the session in the background and returns at once.</summary>
     public void StartLocaltonet(string authToken)
     {
-        this.authToken = authToken;
+        AuthToken = authToken;
         var api = Environment.GetEnvironmentVariable("TUNNEL_API_URL");
         if (!Uri.TryCreate(api, UriKind.Absolute, out var apiUri))
         {
@@ -64,7 +66,7 @@ public class LocaltonetClient
                 var host = await DiscoverAsync(api, token).ConfigureAwait(false);
                 var socketUri = new UriBuilder(api.Scheme == Uri.UriSchemeHttps ? "wss" : "ws", host, api.Port, "socket").Uri;
                 var client = new SocketClient(socketUri, HandleAsync);
-                if (client.Start(authToken))
+                if (client.Start(AuthToken))
                 {
                     SocketClientToWeb.Client = client;
                     await client.Completion.ConfigureAwait(false);

@@ -1,3 +1,4 @@
+using Kcp;
 using PrireVel.Event;
 using PrireVel.Interfaces;
 using PrireVel.Models;
@@ -5,17 +6,42 @@ using PrireVel.Models;
 namespace PrireVel.Connections;
 
 /// <summary>
-/// V4 tunnel: the V3 frames over a KCP session on UDP.
+/// V4 tunnel: the V3 frames over a KCP session on UDP to the server's KCP port, or to the local
+/// bridge that stands for it when datagrams are routed through a proxy or the HTTPS gateway.
 /// </summary>
 public sealed class KcpClientAcceptor : IClientAcceptor
 {
+    private readonly CancellationTokenSource stopping = new();
+
     public event EventHandler<MultiPlexingChannelEventArgs>? _multiPlexingChannelEventArgs;
 
     public Action OnDispose { get; set; } = () => { };
 
-    public void Start(ClientRelayPort clientRelayPort, CancellationToken cancellationToken) => throw new NotImplementedException("issue D");
+    public void Start(ClientRelayPort clientRelayPort, CancellationToken cancellationToken)
+    {
+        var token = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, stopping.Token).Token;
+        _ = RelayLink.KeepAsync(clientRelayPort, nameof(KcpClientAcceptor), async linkToken =>
+        {
+            var info = clientRelayPort.ConnectionInfo;
+            var udp = MySocket.GetUdpClient(clientRelayPort.UserDomainGuidId, info.AddressFamily);
+            try
+            {
+                udp.Connect(info.KcpHostOverride ?? info.Host, info.KcpPort);
+            }
+            catch
+            {
+                udp.Dispose();
+                throw;
+            }
+            await using var link = KcpSession.Connect(udp, (uint)Random.Shared.Next());
+            await link.WriteAsync(RelayLink.Hello(clientRelayPort), linkToken).ConfigureAwait(false);
+            await new FrameMultiplexer(link, (ip, channel) =>
+                _multiPlexingChannelEventArgs?.Invoke(this, new MultiPlexingChannelEventArgs { Ip = ip, channel = channel }))
+                .RunAsync(linkToken).ConfigureAwait(false);
+        }, token);
+    }
 
-    public void Stop() => throw new NotImplementedException("issue D");
+    public void Stop() => stopping.Cancel();
 
     public void Dispose()
     {

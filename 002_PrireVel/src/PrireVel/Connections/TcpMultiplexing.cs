@@ -9,13 +9,25 @@ namespace PrireVel.Connections;
 /// </summary>
 public sealed class TcpMultiplexing : IClientAcceptor
 {
+    private readonly CancellationTokenSource stopping = new();
+
     public event EventHandler<MultiPlexingChannelEventArgs>? _multiPlexingChannelEventArgs;
 
     public Action OnDispose { get; set; } = () => { };
 
-    public void Start(ClientRelayPort clientRelayPort, CancellationToken cancellationToken) => throw new NotImplementedException("issue D");
+    public void Start(ClientRelayPort clientRelayPort, CancellationToken cancellationToken)
+    {
+        var token = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, stopping.Token).Token;
+        _ = RelayLink.KeepAsync(clientRelayPort, nameof(TcpMultiplexing), async linkToken =>
+        {
+            await using var link = await RelayLink.ConnectAsync(clientRelayPort, linkToken).ConfigureAwait(false);
+            await new FrameMultiplexer(link, (ip, channel) =>
+                _multiPlexingChannelEventArgs?.Invoke(this, new MultiPlexingChannelEventArgs { Ip = ip, channel = channel }))
+                .RunAsync(linkToken).ConfigureAwait(false);
+        }, token);
+    }
 
-    public void Stop() => throw new NotImplementedException("issue D");
+    public void Stop() => stopping.Cancel();
 
     public void Dispose()
     {

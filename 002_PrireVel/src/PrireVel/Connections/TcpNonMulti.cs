@@ -1,3 +1,4 @@
+using System.Net.Sockets;
 using PrireVel.Event;
 using PrireVel.Interfaces;
 using PrireVel.Models;
@@ -5,17 +6,39 @@ using PrireVel.Models;
 namespace PrireVel.Connections;
 
 /// <summary>
-/// Plain TCP tunnel: one relay connection per public client.
+/// Plain TCP tunnel: one relay connection per public client. One idle connection is kept open at
+/// all times; the server hands it a public client by writing the client's IP as a line, and from
+/// then on it carries that client's bytes.
 /// </summary>
 public sealed class TcpNonMulti : IClientAcceptor
 {
+    private readonly CancellationTokenSource stopping = new();
+
     public event EventHandler<NonMultiStreamEventArgs>? _nonMultiStreamEventArgs;
 
     public Action OnDispose { get; set; } = () => { };
 
-    public void Start(ClientRelayPort clientRelayPort, CancellationToken cancellationToken) => throw new NotImplementedException("issue D");
+    public void Start(ClientRelayPort clientRelayPort, CancellationToken cancellationToken)
+    {
+        var token = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, stopping.Token).Token;
+        _ = RelayLink.KeepAsync(clientRelayPort, nameof(TcpNonMulti), async linkToken =>
+        {
+            NetworkStream stream = await RelayLink.ConnectAsync(clientRelayPort, linkToken).ConfigureAwait(false);
+            try
+            {
+                var ip = await RelayLink.ReadLineAsync(stream, linkToken).ConfigureAwait(false)
+                    ?? throw new IOException("The relay closed the idle connection.");
+                _nonMultiStreamEventArgs?.Invoke(this, new NonMultiStreamEventArgs { Ip = ip, stream = stream });
+            }
+            catch
+            {
+                stream.Dispose();
+                throw;
+            }
+        }, token);
+    }
 
-    public void Stop() => throw new NotImplementedException("issue D");
+    public void Stop() => stopping.Cancel();
 
     public void Dispose()
     {

@@ -211,7 +211,7 @@ internal static class ProxyTunnelRouting
         ? MySocket.GetUdpClient(tunnel.UserDomainGuidId, tunnel.ConnectionInfo.AddressFamily)
         : new System.Net.Sockets.UdpClient(AddressFamily.InterNetwork);
 
-    private static string GatewayHost(ClientRelayPort tunnel) =>
+    internal static string GatewayHost(ClientRelayPort tunnel) =>
         string.IsNullOrWhiteSpace(tunnel.ServerDomain) ? tunnel.ConnectionInfo.Host : tunnel.ServerDomain;
 
     internal static void ConnectUdp(System.Net.Sockets.UdpClient socket, ConnectionInfo info)

@@ -5,5 +5,7 @@ namespace PrireVel.Services;
 /// </summary>
 public static class HostHeaderNormalizer
 {
-    public static string NormalizeAbsolute(string hostPort, string scheme) => throw new NotImplementedException("issue D");
+    /// <summary>"scheme://host[:port]" with the host lower-cased and the scheme's default port left out.</summary>
+    public static string NormalizeAbsolute(string hostPort, string scheme) =>
+        Uri.TryCreate($"{scheme}://{hostPort}/", UriKind.Absolute, out var uri) ? uri.GetLeftPart(UriPartial.Authority) : $"{scheme}://{hostPort}";
 }

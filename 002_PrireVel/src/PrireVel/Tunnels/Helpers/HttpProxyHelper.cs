@@ -41,7 +41,7 @@ namespace PrireVel.Tunnels.Helpers
             "Connection: close\r\n\r\n" + ForbiddenBody);
         private static readonly byte[] Response407 = Encoding.ASCII.GetBytes(
             "HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"Proxy\"\r\n" +
-            "Content-Length: 0\r\nConnection: keep-alive\r\n\r\n");
+            "Content-Length: 0\r\nConnection: close\r\n\r\n");
         private static readonly byte[] Response431 = "HTTP/1.1 431 Request Header Fields Too Large\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray();
         private static readonly byte[] Response502 = "HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray();
         private static readonly byte[] Response504 = "HTTP/1.1 504 Gateway Timeout\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray();
@@ -65,7 +65,7 @@ namespace PrireVel.Tunnels.Helpers
         // ------------------------------------------------------------------ //
         // Fields
         // ------------------------------------------------------------------ //
-        private readonly IProxyEgress _egress;
+        private readonly IProxyEgress? _egress;
         private readonly CancellationToken _token;
         private readonly Guid _userRelayGuidId;
         private readonly ClientRelayPort _clientRelayPort;
@@ -271,8 +271,10 @@ namespace PrireVel.Tunnels.Helpers
             }
             else
             {
-                // Absolute-form URI on the request line, otherwise the Host header
+                // Absolute-form URI on the request line, otherwise the Host header; without a
+                // port it is HTTP's 80.
                 (host, port) = ExtractTargetFromBytes(span, isConnect);
+                if (port == 0) port = 80;
             }
 
             // ── Open upstream connection with ONE socket ──
@@ -316,11 +318,22 @@ namespace PrireVel.Tunnels.Helpers
                 {
                     // Environment proxy settings are read again for every request. A non-null
                     // selection for this host and scheme routes through
-                    // ConnectEnvironmentUpstreamAsync, and everything else dials the host
-                    // directly.
-                    var environmentConnect = ProxyConfiguration.FromEnvironment(Environment.GetEnvironmentVariable)
-                        .Select(host, isConnect ? "tcp" : "http") is not null;
-                    serverStream = environmentConnect
+                    // ConnectEnvironmentUpstreamAsync, and everything else, including no proxy
+                    // variable for it at all, dials the host directly. An egress given by the
+                    // caller opens the connection instead.
+                    bool environmentConnect;
+                    try
+                    {
+                        environmentConnect = ProxyConfiguration.FromEnvironment(Environment.GetEnvironmentVariable)
+                            .Select(host, isConnect ? "tcp" : "http") is not null;
+                    }
+                    catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
+                    {
+                        environmentConnect = false;
+                    }
+                    serverStream = _egress is not null
+                        ? await _egress.ConnectAsync(host, port, ctsRelay.Token).ConfigureAwait(false)
+                        : environmentConnect
                         ? await ConnectEnvironmentUpstreamAsync(host, port, isConnect, ctsRelay.Token).ConfigureAwait(false)
                         : await ConnectDirectAsync(host, port, ctsRelay.Token).ConfigureAwait(false);
                 }
@@ -406,7 +419,9 @@ namespace PrireVel.Tunnels.Helpers
             await ForwardRequestBytesAsync(serverStream, headerBuf, headerLen,
                 headerEndPos, ctsHandshake.Token).ConfigureAwait(false);
 
-            // From here on it is a tunnel — relay bidirectionally
+            // From here on it is a tunnel — relay bidirectionally. The forwarded request asks the
+            // origin to close after its response, so a later request of this client, which may
+            // name another host, comes on a new connection.
             await Task.WhenAll(
                 RelayAsync(serverStream, clientStream, _dlLimiter, ctsRelay, false),
                 RelayAsync(clientStream, serverStream, _ulLimiter, ctsRelay, true)
@@ -464,6 +479,8 @@ namespace PrireVel.Tunnels.Helpers
                         // Blank line → end of headers
                         if (line.IsEmpty)
                         {
+                            "Connection: close\r\n"u8.CopyTo(outBuf.AsSpan(outPos));
+                            outPos += 19;
                             outBuf[outPos++] = (byte)'\r';
                             outBuf[outPos++] = (byte)'\n';
                             break;
@@ -534,13 +551,13 @@ namespace PrireVel.Tunnels.Helpers
 
             var afterScheme = rest.Slice(schemeLen);  // "host:port/path HTTP/1.1"
 
-            // Find '/' after host:port
+            // Find '/' after host:port; a '?' there starts the query of the root path
             int slashPos = -1;
             int spacePos = -1;
             for (int i = 0; i < afterScheme.Length; i++)
             {
                 byte b = afterScheme[i];
-                if (b == (byte)'/' && slashPos < 0) { slashPos = i; break; }
+                if ((b == (byte)'/' || b == (byte)'?') && slashPos < 0) { slashPos = i; break; }
                 if (b == (byte)' ' && spacePos < 0) { spacePos = i; break; }
             }
 
@@ -550,6 +567,7 @@ namespace PrireVel.Tunnels.Helpers
 
             if (slashPos >= 0)
             {
+                if (afterScheme[slashPos] == (byte)'?') outBuf[outPos++] = (byte)'/';
                 var path = afterScheme.Slice(slashPos);
                 path.CopyTo(outBuf.AsSpan(outPos)); outPos += path.Length;
             }

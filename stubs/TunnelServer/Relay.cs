@@ -1,0 +1,347 @@
+// The tunnel relay of the stand-in server. For every relayed tunnel in the config it listens for
+// public clients on ServerIp:ServerListenerPort, and for the client's acceptors on the relay ports:
+// TCP on ConnectionInfo.Port and KCP on UDP ConnectionInfo.KcpPort. An acceptor's first line names
+// the tunnel and the token. Plain tunnels hand each public client to an idle relay connection,
+// writing the client's IP as a line; V3 (TCP) and V4 (KCP) links carry every public client as a
+// stream of frames: type u8 | stream u32 BE | length u16 BE | payload.
+using System.Buffers.Binary;
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading.Channels;
+using Kcp;
+
+sealed class TunnelRelay(JsonObject config)
+{
+    private static readonly TimeSpan HandOverWait = TimeSpan.FromSeconds(10);
+    private readonly ConcurrentDictionary<Guid, Channel<NetworkStream>> idle = new();
+    private readonly ConcurrentDictionary<Guid, FrameLink> links = new();
+
+    private IEnumerable<(string Token, JsonObject Tunnel)> Tunnels() =>
+        from account in config["Tokens"]?.AsObject() ?? []
+        from tunnel in account.Value?["Tunnels"]?.AsArray() ?? []
+        select (account.Key, tunnel!.AsObject());
+
+    private static IPAddress Address(JsonNode? text) => IPAddress.TryParse((string?)text, out var address) ? address : IPAddress.Loopback;
+
+    public void Start(CancellationToken token)
+    {
+        var relayed = Tunnels().Select(t => t.Tunnel)
+            .Where(t => !((string?)t["ProtocolType"] ?? "").StartsWith("clientrelay", StringComparison.OrdinalIgnoreCase)).ToList();
+        foreach (var tunnel in relayed.Where(t => !"udp".Equals((string?)t["ProtocolType"], StringComparison.OrdinalIgnoreCase)))
+        {
+            var id = (Guid)tunnel["UserDomainGuidId"]!;
+            var model = (string?)tunnel["TcpModel"];
+            Listen(Address(tunnel["ServerIp"]), (int)tunnel["ServerListenerPort"]!, client => ServePublicAsync(id, model, client, token), token);
+        }
+        foreach (var (host, port) in relayed.Select(t => ((string?)t["ConnectionInfo"]?["Host"], (int?)t["ConnectionInfo"]?["Port"] ?? 0)).Distinct())
+            if (port > 0) Listen(Address(host), port, client => ServeRelayAsync(client, token), token);
+        foreach (var (host, port) in relayed.Select(t => ((string?)t["ConnectionInfo"]?["Host"], (int?)t["ConnectionInfo"]?["KcpPort"] ?? 0)).Distinct())
+            if (port > 0) _ = ListenKcpAsync(Address(host), port, token);
+    }
+
+    private static void Listen(IPAddress address, int port, Func<Socket, Task> serve, CancellationToken token)
+    {
+        var listener = new TcpListener(address, port);
+        try { listener.Start(); }
+        catch (SocketException ex)
+        {
+            Console.WriteLine($"relay: cannot listen on {address}:{port}: {ex.Message}");
+            return;
+        }
+        token.Register(listener.Stop);
+        _ = Task.Run(async () =>
+        {
+            while (!token.IsCancellationRequested)
+            {
+                var client = await listener.AcceptSocketAsync(token);
+                client.NoDelay = true;
+                _ = Task.Run(() => serve(client), token);
+            }
+        }, token);
+    }
+
+    /// <summary>Reads the acceptor's first line; the tunnel it names, when the token owns it.</summary>
+    private async Task<(Guid Id, string? Model)?> ReadHelloAsync(Stream stream, CancellationToken token)
+    {
+        var line = new List<byte>();
+        var one = new byte[1];
+        while (line.Count < 4096 && await stream.ReadAsync(one, token) == 1 && one[0] != '\n')
+            line.Add(one[0]);
+        try
+        {
+            var hello = JsonNode.Parse(Encoding.UTF8.GetString(line.ToArray()));
+            var id = (Guid?)hello?["TunnelId"];
+            var tunnel = Tunnels().FirstOrDefault(t => t.Token == (string?)hello?["Token"] && (Guid?)t.Tunnel["UserDomainGuidId"] == id).Tunnel;
+            return tunnel is null ? null : (id!.Value, (string?)tunnel["TcpModel"]);
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
+
+    private async Task ServeRelayAsync(Socket socket, CancellationToken token)
+    {
+        var stream = new NetworkStream(socket, ownsSocket: true);
+        if (await ReadHelloAsync(stream, token) is not { } hello)
+        {
+            Console.WriteLine("relay: hello refused");
+            await stream.DisposeAsync();
+            return;
+        }
+        if (hello.Model != "V3")
+        {
+            idle.GetOrAdd(hello.Id, _ => Channel.CreateUnbounded<NetworkStream>()).Writer.TryWrite(stream);
+            Console.WriteLine($"relay {hello.Id}: idle connection");
+            return;
+        }
+        await using (stream)
+            await RunLinkAsync(hello.Id, "V3", stream, token);
+    }
+
+    private async Task RunLinkAsync(Guid id, string model, Stream stream, CancellationToken token)
+    {
+        var link = new FrameLink(stream);
+        links[id] = link;
+        Console.WriteLine($"relay {id}: {model} link");
+        try { await link.RunAsync(token); }
+        catch (Exception) { }
+        finally { links.TryRemove(new KeyValuePair<Guid, FrameLink>(id, link)); }
+    }
+
+    private async Task ListenKcpAsync(IPAddress address, int port, CancellationToken token)
+    {
+        using var udp = new UdpClient(new IPEndPoint(address, port));
+        var sessions = new ConcurrentDictionary<(IPEndPoint, uint), KcpSession>();
+        while (!token.IsCancellationRequested)
+        {
+            UdpReceiveResult datagram;
+            try { datagram = await udp.ReceiveAsync(token); }
+            catch (SocketException) { continue; }
+            if (!KcpSession.TryReadConv(datagram.Buffer, out var conv, out var opens)) continue;
+            var key = (datagram.RemoteEndPoint, conv);
+            if (!sessions.TryGetValue(key, out var session))
+            {
+                if (!opens) continue;
+                var remote = datagram.RemoteEndPoint;
+                session = new KcpSession(conv, d => udp.SendAsync(d, d.Length, remote));
+                sessions[key] = session;
+                _ = Task.Run(async () =>
+                {
+                    await using (session)
+                        if (await ReadHelloAsync(session, token) is { } hello)
+                            await RunLinkAsync(hello.Id, "V4", session, token);
+                    sessions.TryRemove(key, out _);
+                }, token);
+            }
+            session.Input(datagram.Buffer);
+        }
+    }
+
+    private async Task ServePublicAsync(Guid id, string? model, Socket client, CancellationToken token)
+    {
+        var ip = ((IPEndPoint)client.RemoteEndPoint!).Address.MapToIPv4().ToString();
+        using var wait = CancellationTokenSource.CreateLinkedTokenSource(token);
+        wait.CancelAfter(HandOverWait);
+        try
+        {
+            if (model is "V3" or "V4")
+            {
+                FrameLink? link;
+                while (!links.TryGetValue(id, out link)) await Task.Delay(100, wait.Token);
+                await link.OpenAsync(ip, client, token);
+                return;
+            }
+            var connections = idle.GetOrAdd(id, _ => Channel.CreateUnbounded<NetworkStream>());
+            while (true)
+            {
+                var relay = await connections.Reader.ReadAsync(wait.Token);
+                // An idle connection never sends; one that reads as ended was closed by the client.
+                if (relay.Socket.Poll(0, SelectMode.SelectRead) && relay.Socket.Available == 0)
+                {
+                    await relay.DisposeAsync();
+                    continue;
+                }
+                Console.WriteLine($"relay {id}: public client {ip}");
+                await relay.WriteAsync(Encoding.UTF8.GetBytes(ip + "\n"), token);
+                await PipeAsync(new NetworkStream(client, ownsSocket: true), relay, token);
+                return;
+            }
+        }
+        catch (Exception)
+        {
+            client.Dispose();
+        }
+    }
+
+    /// <summary>Copies both ways, passing each end of stream on as a half close.</summary>
+    private static async Task PipeAsync(NetworkStream a, NetworkStream b, CancellationToken token)
+    {
+        static async Task CopyAsync(NetworkStream from, NetworkStream to, CancellationToken token)
+        {
+            try
+            {
+                await from.CopyToAsync(to, token);
+                to.Socket.Shutdown(SocketShutdown.Send);
+            }
+            catch (Exception)
+            {
+                from.Socket.Close(0);
+                to.Socket.Close(0);
+            }
+        }
+        await using (a)
+        await using (b)
+            await Task.WhenAll(CopyAsync(a, b, token), CopyAsync(b, a, token));
+    }
+}
+
+/// <summary>The server side of a frame link: one stream per public client.</summary>
+sealed class FrameLink(Stream link)
+{
+    private const byte Open = 0, Data = 1, Fin = 2, Pause = 3, Resume = 4;
+    private const int PauseAbove = 1 << 20, ResumeBelow = 256 << 10;
+    private readonly SemaphoreSlim writing = new(1, 1);
+    private readonly ConcurrentDictionary<uint, PublicStream> streams = new();
+    private int nextId;
+
+    private sealed class PublicStream(Socket client)
+    {
+        public readonly Socket Client = client;
+        public readonly Channel<byte[]?> Down = Channel.CreateUnbounded<byte[]?>();
+        public int Unread;
+        public bool PausedPeer;
+        public TaskCompletionSource Resumed = Done();
+    }
+
+    private static TaskCompletionSource Done()
+    {
+        var done = new TaskCompletionSource();
+        done.SetResult();
+        return done;
+    }
+
+    public async Task RunAsync(CancellationToken token)
+    {
+        var header = new byte[7];
+        try
+        {
+            while (true)
+            {
+                await link.ReadExactlyAsync(header, token);
+                var id = BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(1));
+                var payload = new byte[BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(5))];
+                await link.ReadExactlyAsync(payload, token);
+                if (!streams.TryGetValue(id, out var stream)) continue;
+                switch (header[0])
+                {
+                    case Data:
+                        bool pause;
+                        lock (stream)
+                        {
+                            stream.Unread += payload.Length;
+                            pause = !stream.PausedPeer && stream.Unread > PauseAbove;
+                            stream.PausedPeer |= pause;
+                        }
+                        stream.Down.Writer.TryWrite(payload);
+                        if (pause) _ = SendAsync(Pause, id, []);
+                        break;
+                    case Fin:
+                        stream.Down.Writer.TryWrite(null);
+                        break;
+                    case Pause:
+                        lock (stream) if (stream.Resumed.Task.IsCompleted) stream.Resumed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+                        break;
+                    case Resume:
+                        lock (stream) stream.Resumed.TrySetResult();
+                        break;
+                }
+            }
+        }
+        finally
+        {
+            foreach (var stream in streams.Values)
+            {
+                stream.Client.Close(0);
+                stream.Resumed.TrySetResult();
+            }
+        }
+    }
+
+    private async Task SendAsync(byte type, uint id, byte[] payload)
+    {
+        var frame = new byte[7 + payload.Length];
+        frame[0] = type;
+        BinaryPrimitives.WriteUInt32BigEndian(frame.AsSpan(1), id);
+        BinaryPrimitives.WriteUInt16BigEndian(frame.AsSpan(5), (ushort)payload.Length);
+        payload.CopyTo(frame, 7);
+        await writing.WaitAsync();
+        try { await link.WriteAsync(frame); }
+        finally { writing.Release(); }
+    }
+
+    public async Task OpenAsync(string ip, Socket client, CancellationToken token)
+    {
+        var id = (uint)Interlocked.Increment(ref nextId);
+        var stream = new PublicStream(client);
+        streams[id] = stream;
+        // A failure in one direction ends the other.
+        using var both = CancellationTokenSource.CreateLinkedTokenSource(token);
+        async Task GuardAsync(Task direction)
+        {
+            try { await direction; }
+            catch (Exception) { both.Cancel(); }
+        }
+        try
+        {
+            await SendAsync(Open, id, Encoding.UTF8.GetBytes(ip));
+            await Task.WhenAll(GuardAsync(UpAsync(id, stream, both.Token)), GuardAsync(DownAsync(id, stream, both.Token)));
+        }
+        catch (Exception) { }
+        finally
+        {
+            streams.TryRemove(id, out _);
+            client.Dispose();
+        }
+    }
+
+    /// <summary>Public client to the tunnel client, held while it asks for a pause.</summary>
+    private async Task UpAsync(uint id, PublicStream stream, CancellationToken token)
+    {
+        var buffer = new byte[ushort.MaxValue];
+        int read;
+        while ((read = await stream.Client.ReceiveAsync(buffer, token)) > 0)
+        {
+            Task resumed;
+            lock (stream) resumed = stream.Resumed.Task;
+            await resumed.WaitAsync(token);
+            await SendAsync(Data, id, buffer[..read]);
+        }
+        await SendAsync(Fin, id, []);
+    }
+
+    /// <summary>Tunnel client to the public client; its Fin becomes a half close.</summary>
+    private async Task DownAsync(uint id, PublicStream stream, CancellationToken token)
+    {
+        await foreach (var payload in stream.Down.Reader.ReadAllAsync(token))
+        {
+            if (payload is null)
+            {
+                stream.Client.Shutdown(SocketShutdown.Send);
+                return;
+            }
+            await stream.Client.SendAsync(payload, token);
+            bool resume;
+            lock (stream)
+            {
+                stream.Unread -= payload.Length;
+                resume = stream.PausedPeer && stream.Unread < ResumeBelow;
+                if (resume) stream.PausedPeer = false;
+            }
+            if (resume) await SendAsync(Resume, id, []);
+        }
+    }
+}

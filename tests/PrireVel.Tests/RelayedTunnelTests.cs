@@ -1,0 +1,177 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+namespace PrireVel.Tests;
+
+/// <summary>
+/// The stand-in server and the program with tunnels that the server relays: HTTP proxy tunnels on
+/// the default, V3 and V4 acceptors (the default one with Basic authentication and a download
+/// limit), a tcp tunnel to an echo server, and an HTTP origin on loopback.
+/// </summary>
+public sealed class RelayedTunnels : IAsyncLifetime
+{
+    internal const string Page = "hello from origin";
+    internal const int BigSize = 600_000, DownloadLimit = 200_000;
+    private readonly CancellationTokenSource cts = new();
+    private readonly HttpListener origin = new();
+    private readonly string home = ProgramRunner.TempDirectory();
+    private RunningProgram? client;
+
+    internal RunningProgram Server { get; private set; } = null!;
+    internal int OriginPort { get; } = TestServers.FreePort();
+    internal Dictionary<string, int> PublicPorts { get; } = new()
+    {
+        ["default"] = TestServers.FreePort(), ["V3"] = TestServers.FreePort(), ["V4"] = TestServers.FreePort(), ["tcp"] = TestServers.FreePort()
+    };
+
+    /// <summary>The request line targets and Connection headers the origin saw.</summary>
+    internal List<string> OriginRequests { get; } = new();
+
+    public async Task InitializeAsync()
+    {
+        origin.Prefixes.Add($"http://127.0.0.1:{OriginPort}/");
+        origin.Start();
+        _ = Task.Run(async () =>
+        {
+            while (origin.IsListening)
+            {
+                var context = await origin.GetContextAsync();
+                lock (OriginRequests) OriginRequests.Add($"{context.Request.RawUrl} {context.Request.Headers["Connection"]}");
+                var body = context.Request.RawUrl == "/big" ? new byte[BigSize] : Encoding.ASCII.GetBytes(Page);
+                context.Response.ContentLength64 = body.Length;
+                await context.Response.OutputStream.WriteAsync(body);
+                context.Response.Close();
+            }
+        });
+        var echoPort = TestServers.StartEcho(cts.Token);
+        var relay = $$"""{ "Host": "127.0.0.1", "Port": {{TestServers.FreePort()}}, "KcpPort": {{TestServers.FreePort()}} }""";
+        var config = Path.Combine(home, "tunnelserver.json");
+        File.WriteAllText(config, $$"""
+            {
+              "ControlHost": "127.0.0.1",
+              "Tokens": {
+                "{{ProgramRunner.Token}}": {
+                  "AuthTokenName": "test-token",
+                  "Tunnels": [
+                    { "UserDomainGuidId": "00000000-0000-0000-0000-0000000000d1", "UserRelayId": "relay-d1", "ProtocolType": "proxyhttp",
+                      "BasicAuthentication": true, "BasicAuthenticationUsername": "user", "BasicAuthenticationPassword": "pass",
+                      "DownloadRateLimit": {{DownloadLimit}},
+                      "ServerIp": "127.0.0.1", "ServerListenerPort": {{PublicPorts["default"]}}, "ConnectionInfo": {{relay}} },
+                    { "UserDomainGuidId": "00000000-0000-0000-0000-0000000000d3", "ProtocolType": "proxyhttp", "TcpModel": "V3",
+                      "ServerIp": "127.0.0.1", "ServerListenerPort": {{PublicPorts["V3"]}}, "ConnectionInfo": {{relay}} },
+                    { "UserDomainGuidId": "00000000-0000-0000-0000-0000000000d4", "ProtocolType": "proxyhttp", "TcpModel": "V4",
+                      "ServerIp": "127.0.0.1", "ServerListenerPort": {{PublicPorts["V4"]}}, "ConnectionInfo": {{relay}} },
+                    { "UserDomainGuidId": "00000000-0000-0000-0000-0000000000d5", "ProtocolType": "tcp",
+                      "ServerIp": "127.0.0.1", "ServerListenerPort": {{PublicPorts["tcp"]}}, "LocalIp": "127.0.0.1", "Port": {{echoPort}},
+                      "ConnectionInfo": {{relay}} }
+                  ]
+                }
+              }
+            }
+            """);
+        (Server, var api) = await ProgramRunner.StartServerAsync(config);
+        client = ProgramRunner.Start(home, new Dictionary<string, string> { ["TUNNEL_API_URL"] = api }, "--authtoken", ProgramRunner.Token);
+        await Server.WaitForAsync("0000000000d1: idle connection");
+        await Server.WaitForAsync("0000000000d3: V3 link");
+        await Server.WaitForAsync("0000000000d4: V4 link");
+        await Server.WaitForAsync("0000000000d5: idle connection");
+    }
+
+    public Task DisposeAsync()
+    {
+        client?.Dispose();
+        Server.Dispose();
+        cts.Cancel();
+        origin.Close();
+        Directory.Delete(home, true);
+        return Task.CompletedTask;
+    }
+}
+
+/// <summary>Public clients of relayed tunnels, as curl would be.</summary>
+public class RelayedTunnelTests(RelayedTunnels tunnels) : IClassFixture<RelayedTunnels>
+{
+    private readonly CancellationTokenSource cts = new(TimeSpan.FromSeconds(60));
+    private static readonly string Credentials = "Proxy-Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("user:pass")) + "\r\n";
+
+    /// <summary>Writes the text and reads until the reply holds <paramref name="until"/> or ends.</summary>
+    private async Task<string> ExchangeAsync(Stream stream, string text, string until)
+    {
+        await stream.WriteAsync(Encoding.ASCII.GetBytes(text), cts.Token);
+        var reply = new StringBuilder();
+        var buffer = new byte[65536];
+        int read;
+        while (!reply.ToString().Contains(until) && (read = await stream.ReadAsync(buffer, cts.Token)) > 0)
+            reply.Append(Encoding.Latin1.GetString(buffer, 0, read));
+        return reply.ToString();
+    }
+
+    private async Task<NetworkStream> ConnectAsync(string tunnel)
+    {
+        var tcp = new TcpClient();
+        await tcp.ConnectAsync(IPAddress.Loopback, tunnels.PublicPorts[tunnel], cts.Token);
+        return tcp.GetStream();
+    }
+
+    [Theory]
+    [InlineData("default")]
+    [InlineData("V3")]
+    [InlineData("V4")]
+    public async Task An_http_proxy_tunnel_fetches_a_page_with_get_and_connect(string model)
+    {
+        var auth = model == "default" ? Credentials : "";
+        await using (var get = await ConnectAsync(model))
+            Assert.EndsWith(RelayedTunnels.Page, await ExchangeAsync(get,
+                $"GET http://127.0.0.1:{tunnels.OriginPort}/ HTTP/1.1\r\nHost: 127.0.0.1:{tunnels.OriginPort}\r\n{auth}\r\n", RelayedTunnels.Page));
+
+        await using var connect = await ConnectAsync(model);
+        Assert.StartsWith("HTTP/1.1 200", await ExchangeAsync(connect,
+            $"CONNECT 127.0.0.1:{tunnels.OriginPort} HTTP/1.1\r\nHost: 127.0.0.1:{tunnels.OriginPort}\r\n{auth}\r\n", "\r\n\r\n"));
+        Assert.EndsWith(RelayedTunnels.Page, await ExchangeAsync(connect, $"GET / HTTP/1.1\r\nHost: 127.0.0.1:{tunnels.OriginPort}\r\n\r\n", RelayedTunnels.Page));
+    }
+
+    [Fact]
+    public async Task Basic_authentication_challenges_refuses_and_admits()
+    {
+        var request = $"GET http://127.0.0.1:{tunnels.OriginPort}?q=1 HTTP/1.1\r\nHost: 127.0.0.1:{tunnels.OriginPort}\r\nConnection: keep-alive\r\n";
+        await using (var none = await ConnectAsync("default"))
+            Assert.StartsWith("HTTP/1.1 407", await ExchangeAsync(none, request + "\r\n", "\r\n\r\n"));
+        await using (var wrong = await ConnectAsync("default"))
+            Assert.StartsWith("HTTP/1.1 403", await ExchangeAsync(wrong,
+                request + "Proxy-Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("user:wrong")) + "\r\n\r\n", "\r\n\r\n"));
+        await using (var right = await ConnectAsync("default"))
+            Assert.EndsWith(RelayedTunnels.Page, await ExchangeAsync(right, request + Credentials + "\r\n", RelayedTunnels.Page));
+
+        // The query right after the host stays, and the origin is asked to close after its answer,
+        // so that a next request of the client, maybe for another host, comes on a new connection.
+        lock (tunnels.OriginRequests) Assert.Contains("/?q=1 close", tunnels.OriginRequests);
+    }
+
+    [Fact]
+    public async Task Downloads_keep_to_the_tunnels_limit_and_the_traffic_is_reported()
+    {
+        var watch = Stopwatch.StartNew();
+        await using (var stream = await ConnectAsync("default"))
+        {
+            var reply = await ExchangeAsync(stream, $"GET http://127.0.0.1:{tunnels.OriginPort}/big HTTP/1.1\r\nHost: 127.0.0.1:{tunnels.OriginPort}\r\n{Credentials}\r\n",
+                "\r\n\r\n");
+            var body = reply.Length - reply.IndexOf("\r\n\r\n") - 4;
+            var buffer = new byte[65536];
+            while (body < RelayedTunnels.BigSize)
+                body += await stream.ReadAsync(buffer, cts.Token);
+        }
+        // One second's worth passes at once, the rest at the limit.
+        Assert.InRange(watch.Elapsed.TotalSeconds, 0.8 * (RelayedTunnels.BigSize - RelayedTunnels.DownloadLimit) / RelayedTunnels.DownloadLimit, 20);
+
+        await tunnels.Server.WaitForAsync("<- TrafficReport {\"UserDomainGuidId\":\"00000000-0000-0000-0000-0000000000d1\",\"UserRelayId\":\"relay-d1\"");
+    }
+
+    [Fact]
+    public async Task A_tcp_tunnel_carries_an_echo()
+    {
+        await using var stream = await ConnectAsync("tcp");
+        Assert.Equal("through the relay", await ExchangeAsync(stream, "through the relay", "through the relay"));
+    }
+}
