@@ -33,7 +33,7 @@ app.Map("/socket", async context =>
     using var socket = await context.WebSockets.AcceptWebSocketAsync();
     // Sessions end with the server, so clients see the link drop at once.
     using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, app.Lifetime.ApplicationStopping);
-    await new ControlSession(socket, config, sessions).RunAsync(lifetime.Token);
+    await new ControlSession(socket, config, sessions, context.Connection.RemoteIpAddress?.ToString()).RunAsync(lifetime.Token);
 });
 
 app.MapPost("/admin/tunnels/{id:guid}/stop", async (Guid id) =>
@@ -50,7 +50,7 @@ app.Run();
 /// One client's control connection: messages are text frames holding {"Method","Data"}, Data
 /// being JSON text.
 /// </summary>
-sealed class ControlSession(WebSocket socket, JsonObject config, ConcurrentDictionary<string, ControlSession> sessions)
+sealed class ControlSession(WebSocket socket, JsonObject config, ConcurrentDictionary<string, ControlSession> sessions, string? clientAddress)
 {
     private readonly SemaphoreSlim sending = new(1, 1);
     private JsonObject? account;
@@ -81,6 +81,7 @@ sealed class ControlSession(WebSocket socket, JsonObject config, ConcurrentDicti
                     ["Subscription"] = account["Subscription"]?.DeepClone(),
                     ["NeedUpdate"] = Version.TryParse(version, out var current) && Version.TryParse((string?)config["LatestVersion"], out var latest) && current < latest,
                     ["ServerCapabilities"] = config["ServerCapabilities"]?.DeepClone(),
+                    ["IpAddress"] = clientAddress,
                     ["RequestLogBroker"] = config["RequestLogBroker"]?.DeepClone()
                 }, token);
                 foreach (var tunnel in account["Tunnels"]?.AsArray() ?? [])

@@ -3,7 +3,11 @@
 // TCP on ConnectionInfo.Port and KCP on UDP ConnectionInfo.KcpPort. An acceptor's first line names
 // the tunnel and the token. Plain tunnels hand each public client to an idle relay connection,
 // writing the client's IP as a line; V3 (TCP) and V4 (KCP) links carry every public client as a
-// stream of frames: type u8 | stream u32 BE | length u16 BE | payload.
+// stream of frames: type u8 | stream u32 BE | length u16 BE | payload. Tunnels that carry datagrams
+// (udp, Shadowsocks) also take public datagrams on the public port and pass them to the tunnel's
+// datagram leg, which names itself with the same first line sent as a datagram to the UDP relay
+// port ConnectionInfo.Port; datagrams there carry the public client's address in front. Reachability
+// probes to that port are echoed.
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Net;
@@ -18,6 +22,8 @@ sealed class TunnelRelay(JsonObject config)
     private static readonly TimeSpan HandOverWait = TimeSpan.FromSeconds(10);
     private readonly ConcurrentDictionary<Guid, Channel<NetworkStream>> idle = new();
     private readonly ConcurrentDictionary<Guid, FrameLink> links = new();
+    private readonly ConcurrentDictionary<Guid, (UdpClient Relay, IPEndPoint Leg)> legs = new();
+    private readonly ConcurrentDictionary<Guid, UdpClient> publicDatagrams = new();
 
     private IEnumerable<(string Token, JsonObject Tunnel)> Tunnels() =>
         from account in config["Tokens"]?.AsObject() ?? []
@@ -40,6 +46,67 @@ sealed class TunnelRelay(JsonObject config)
             if (port > 0) Listen(Address(host), port, client => ServeRelayAsync(client, token), token);
         foreach (var (host, port) in relayed.Select(t => ((string?)t["ConnectionInfo"]?["Host"], (int?)t["ConnectionInfo"]?["KcpPort"] ?? 0)).Distinct())
             if (port > 0) _ = ListenKcpAsync(Address(host), port, token);
+        var datagrams = relayed.Where(t => ((string?)t["ProtocolType"])?.ToLowerInvariant() is { } type
+            && (type.Contains("udp") || type is "proxysocks" or "rotatingproxysocks")).ToList();
+        foreach (var tunnel in datagrams)
+            _ = ServePublicDatagramsAsync((Guid)tunnel["UserDomainGuidId"]!, Address(tunnel["ServerIp"]), (int)tunnel["ServerListenerPort"]!, token);
+        foreach (var (host, port) in datagrams.Select(t => ((string?)t["ConnectionInfo"]?["Host"], (int?)t["ConnectionInfo"]?["Port"] ?? 0)).Distinct())
+            if (port > 0) _ = ListenDatagramLegsAsync(Address(host), port, token);
+    }
+
+    private static async Task ReceiveEachAsync(UdpClient socket, Func<UdpReceiveResult, Task> received, CancellationToken token)
+    {
+        while (!token.IsCancellationRequested)
+        {
+            UdpReceiveResult datagram;
+            try { datagram = await socket.ReceiveAsync(token); }
+            catch (SocketException) { continue; }
+            try { await received(datagram); }
+            catch (SocketException) { }
+        }
+    }
+
+    private async Task ServePublicDatagramsAsync(Guid id, IPAddress address, int port, CancellationToken token)
+    {
+        using var socket = new UdpClient(new IPEndPoint(address, port));
+        publicDatagrams[id] = socket;
+        await ReceiveEachAsync(socket, async datagram =>
+        {
+            if (!legs.TryGetValue(id, out var leg)) return;
+            var client = datagram.RemoteEndPoint.Address.IsIPv4MappedToIPv6 ? datagram.RemoteEndPoint.Address.MapToIPv4() : datagram.RemoteEndPoint.Address;
+            var header = new byte[client.AddressFamily == AddressFamily.InterNetwork ? 7 : 19];
+            header[0] = client.AddressFamily == AddressFamily.InterNetwork ? (byte)1 : (byte)4;
+            client.GetAddressBytes().CopyTo(header, 1);
+            BinaryPrimitives.WriteUInt16BigEndian(header.AsSpan(header.Length - 2), (ushort)datagram.RemoteEndPoint.Port);
+            await leg.Relay.SendAsync(new ReadOnlyMemory<byte>([.. header, .. datagram.Buffer]), leg.Leg);
+        }, token);
+    }
+
+    private async Task ListenDatagramLegsAsync(IPAddress address, int port, CancellationToken token)
+    {
+        using var relay = new UdpClient(new IPEndPoint(address, port));
+        var tunnelOf = new ConcurrentDictionary<IPEndPoint, Guid>();
+        await ReceiveEachAsync(relay, async datagram =>
+        {
+            var packet = datagram.Buffer;
+            if (packet.Length == 21 && packet.AsSpan().StartsWith("LTUP\u0001"u8))
+                await relay.SendAsync(packet, datagram.RemoteEndPoint);
+            else if (packet.Length > 0 && packet[0] == '{')
+            {
+                if (ParseHello(packet) is not { } hello) return;
+                tunnelOf[datagram.RemoteEndPoint] = hello.Id;
+                if (!legs.TryGetValue(hello.Id, out var known) || !known.Leg.Equals(datagram.RemoteEndPoint))
+                    Console.WriteLine($"relay {hello.Id}: datagram leg");
+                legs[hello.Id] = (relay, datagram.RemoteEndPoint);
+            }
+            else if (tunnelOf.TryGetValue(datagram.RemoteEndPoint, out var id) && publicDatagrams.TryGetValue(id, out var socket))
+            {
+                var header = packet.Length == 0 ? 0 : packet[0] switch { 1 => 7, 4 => 19, _ => 0 };
+                if (header == 0 || packet.Length < header) return;
+                var client = new IPEndPoint(new IPAddress(packet.AsSpan(1, header - 3)), BinaryPrimitives.ReadUInt16BigEndian(packet.AsSpan(header - 2)));
+                await socket.SendAsync(packet[header..], client);
+            }
+        }, token);
     }
 
     private static void Listen(IPAddress address, int port, Func<Socket, Task> serve, CancellationToken token)
@@ -70,9 +137,14 @@ sealed class TunnelRelay(JsonObject config)
         var one = new byte[1];
         while (line.Count < 4096 && await stream.ReadAsync(one, token) == 1 && one[0] != '\n')
             line.Add(one[0]);
+        return ParseHello(line.ToArray());
+    }
+
+    private (Guid Id, string? Model)? ParseHello(byte[] line)
+    {
         try
         {
-            var hello = JsonNode.Parse(Encoding.UTF8.GetString(line.ToArray()));
+            var hello = JsonNode.Parse(Encoding.UTF8.GetString(line));
             var id = (Guid?)hello?["TunnelId"];
             var tunnel = Tunnels().FirstOrDefault(t => t.Token == (string?)hello?["Token"] && (Guid?)t.Tunnel["UserDomainGuidId"] == id).Tunnel;
             return tunnel is null ? null : (id!.Value, (string?)tunnel["TcpModel"]);

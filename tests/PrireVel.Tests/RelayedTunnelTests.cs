@@ -12,15 +12,13 @@ namespace PrireVel.Tests;
 /// </summary>
 public sealed class RelayedTunnels : IAsyncLifetime
 {
-    internal const string Page = "hello from origin";
-    internal const int BigSize = 600_000, DownloadLimit = 200_000;
+    internal const int DownloadLimit = 200_000;
     private readonly CancellationTokenSource cts = new();
-    private readonly HttpListener origin = new();
     private readonly string home = ProgramRunner.TempDirectory();
     private RunningProgram? client;
 
     internal RunningProgram Server { get; private set; } = null!;
-    internal int OriginPort { get; } = TestServers.FreePort();
+    internal int OriginPort { get; private set; }
     internal Dictionary<string, int> PublicPorts { get; } = new()
     {
         ["default"] = TestServers.FreePort(), ["V3"] = TestServers.FreePort(), ["V4"] = TestServers.FreePort(), ["tcp"] = TestServers.FreePort()
@@ -31,20 +29,7 @@ public sealed class RelayedTunnels : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        origin.Prefixes.Add($"http://127.0.0.1:{OriginPort}/");
-        origin.Start();
-        _ = Task.Run(async () =>
-        {
-            while (origin.IsListening)
-            {
-                var context = await origin.GetContextAsync();
-                lock (OriginRequests) OriginRequests.Add($"{context.Request.RawUrl} {context.Request.Headers["Connection"]}");
-                var body = context.Request.RawUrl == "/big" ? new byte[BigSize] : Encoding.ASCII.GetBytes(Page);
-                context.Response.ContentLength64 = body.Length;
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
-            }
-        });
+        OriginPort = TestServers.StartOrigin(OriginRequests, cts.Token);
         var echoPort = TestServers.StartEcho(cts.Token);
         var relay = $$"""{ "Host": "127.0.0.1", "Port": {{TestServers.FreePort()}}, "KcpPort": {{TestServers.FreePort()}} }""";
         var config = Path.Combine(home, "tunnelserver.json");
@@ -84,7 +69,6 @@ public sealed class RelayedTunnels : IAsyncLifetime
         client?.Dispose();
         Server.Dispose();
         cts.Cancel();
-        origin.Close();
         Directory.Delete(home, true);
         return Task.CompletedTask;
     }
@@ -123,13 +107,13 @@ public class RelayedTunnelTests(RelayedTunnels tunnels) : IClassFixture<RelayedT
     {
         var auth = model == "default" ? Credentials : "";
         await using (var get = await ConnectAsync(model))
-            Assert.EndsWith(RelayedTunnels.Page, await ExchangeAsync(get,
-                $"GET http://127.0.0.1:{tunnels.OriginPort}/ HTTP/1.1\r\nHost: 127.0.0.1:{tunnels.OriginPort}\r\n{auth}\r\n", RelayedTunnels.Page));
+            Assert.EndsWith(TestServers.Page, await ExchangeAsync(get,
+                $"GET http://127.0.0.1:{tunnels.OriginPort}/ HTTP/1.1\r\nHost: 127.0.0.1:{tunnels.OriginPort}\r\n{auth}\r\n", TestServers.Page));
 
         await using var connect = await ConnectAsync(model);
         Assert.StartsWith("HTTP/1.1 200", await ExchangeAsync(connect,
             $"CONNECT 127.0.0.1:{tunnels.OriginPort} HTTP/1.1\r\nHost: 127.0.0.1:{tunnels.OriginPort}\r\n{auth}\r\n", "\r\n\r\n"));
-        Assert.EndsWith(RelayedTunnels.Page, await ExchangeAsync(connect, $"GET / HTTP/1.1\r\nHost: 127.0.0.1:{tunnels.OriginPort}\r\n\r\n", RelayedTunnels.Page));
+        Assert.EndsWith(TestServers.Page, await ExchangeAsync(connect, $"GET / HTTP/1.1\r\nHost: 127.0.0.1:{tunnels.OriginPort}\r\n\r\n", TestServers.Page));
     }
 
     [Fact]
@@ -142,7 +126,7 @@ public class RelayedTunnelTests(RelayedTunnels tunnels) : IClassFixture<RelayedT
             Assert.StartsWith("HTTP/1.1 403", await ExchangeAsync(wrong,
                 request + "Proxy-Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("user:wrong")) + "\r\n\r\n", "\r\n\r\n"));
         await using (var right = await ConnectAsync("default"))
-            Assert.EndsWith(RelayedTunnels.Page, await ExchangeAsync(right, request + Credentials + "\r\n", RelayedTunnels.Page));
+            Assert.EndsWith(TestServers.Page, await ExchangeAsync(right, request + Credentials + "\r\n", TestServers.Page));
 
         // The query right after the host stays, and the origin is asked to close after its answer,
         // so that a next request of the client, maybe for another host, comes on a new connection.
@@ -159,11 +143,11 @@ public class RelayedTunnelTests(RelayedTunnels tunnels) : IClassFixture<RelayedT
                 "\r\n\r\n");
             var body = reply.Length - reply.IndexOf("\r\n\r\n") - 4;
             var buffer = new byte[65536];
-            while (body < RelayedTunnels.BigSize)
+            while (body < TestServers.BigSize)
                 body += await stream.ReadAsync(buffer, cts.Token);
         }
         // One second's worth passes at once, the rest at the limit.
-        Assert.InRange(watch.Elapsed.TotalSeconds, 0.8 * (RelayedTunnels.BigSize - RelayedTunnels.DownloadLimit) / RelayedTunnels.DownloadLimit, 20);
+        Assert.InRange(watch.Elapsed.TotalSeconds, 0.8 * (TestServers.BigSize - RelayedTunnels.DownloadLimit) / RelayedTunnels.DownloadLimit, 20);
 
         await tunnels.Server.WaitForAsync("<- TrafficReport {\"UserDomainGuidId\":\"00000000-0000-0000-0000-0000000000d1\",\"UserRelayId\":\"relay-d1\"");
     }

@@ -47,6 +47,69 @@ internal static class TestServers
         process.Dispose();
     }
 
+    internal const string Page = "hello from origin";
+    internal const int BigSize = 600_000;
+
+    /// <summary>
+    /// An HTTP origin on loopback: /big is <see cref="BigSize"/> zero bytes, any other path
+    /// <see cref="Page"/>. Each request's target and Connection header are added to
+    /// <paramref name="requests"/>.
+    /// </summary>
+    internal static int StartOrigin(List<string> requests, CancellationToken token)
+    {
+        var port = FreePort();
+        var origin = new HttpListener();
+        origin.Prefixes.Add($"http://127.0.0.1:{port}/");
+        origin.Prefixes.Add($"http://localhost:{port}/");
+        origin.Start();
+        token.Register(origin.Close);
+        _ = Task.Run(async () =>
+        {
+            while (origin.IsListening)
+            {
+                var context = await origin.GetContextAsync();
+                lock (requests) requests.Add($"{context.Request.RawUrl} {context.Request.Headers["Connection"]}");
+                var body = context.Request.RawUrl == "/big" ? new byte[BigSize] : System.Text.Encoding.ASCII.GetBytes(Page);
+                context.Response.ContentLength64 = body.Length;
+                await context.Response.OutputStream.WriteAsync(body, token);
+                context.Response.Close();
+            }
+        }, token);
+        return port;
+    }
+
+    /// <summary>A UDP server on loopback that sends every datagram back; stops with the token.</summary>
+    internal static int StartUdpEcho(CancellationToken token)
+    {
+        var socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        token.Register(socket.Dispose);
+        _ = Task.Run(async () =>
+        {
+            while (!token.IsCancellationRequested)
+            {
+                var datagram = await socket.ReceiveAsync(token);
+                await socket.SendAsync(datagram.Buffer, datagram.RemoteEndPoint, token);
+            }
+        }, token);
+        return ((IPEndPoint)socket.Client.LocalEndPoint!).Port;
+    }
+
+    /// <summary>Sends a datagram every half second until one comes back, as a UDP client retries.</summary>
+    internal static async Task<string> UdpExchangeAsync(int port, string text, CancellationToken token)
+    {
+        using var socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        socket.Connect(IPAddress.Loopback, port);
+        while (true)
+        {
+            await socket.SendAsync(System.Text.Encoding.ASCII.GetBytes(text), token);
+            using var wait = CancellationTokenSource.CreateLinkedTokenSource(token);
+            wait.CancelAfter(500);
+            try { return System.Text.Encoding.ASCII.GetString((await socket.ReceiveAsync(wait.Token)).Buffer); }
+            catch (OperationCanceledException) when (!token.IsCancellationRequested) { }
+            catch (SocketException) { await Task.Delay(500, token); }
+        }
+    }
+
     /// <summary>A TCP server that writes back what it reads; stops with the token.</summary>
     internal static int StartEcho(CancellationToken token)
     {

@@ -6,6 +6,7 @@ using PrireVel.Diagnostics;
 using PrireVel.Enums;
 using PrireVel.Models;
 using PrireVel.Networking;
+using PrireVel.Services;
 using PrireVel.Services.StickRequest;
 using PrireVel.Services.TunnelPools;
 using PrireVel.StaticContent;
@@ -108,6 +109,9 @@ public class LocaltonetClient
                     var user = JsonConvert.DeserializeObject<UserInfo>(message.Data)!;
                     StaticValues.userInfoStatic = user;
                     StaticValues.needUpdate = user.NeedUpdate;
+                    StaticValues.ipAddress = user.IpAddress;
+                    if (!string.IsNullOrEmpty(user.RequestLogBroker))
+                        RequestLogService.Instance.StartBackPlane(user.RequestLogBroker);
                     ConnectionStatus = ConnectionStatus.Connected;
                     OpenPoolSession(user.ServerCapabilities);
                     break;

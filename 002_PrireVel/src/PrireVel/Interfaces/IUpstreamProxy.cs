@@ -14,7 +14,7 @@ public interface IUpstreamProxy : IAsyncDisposable
     /// Open a TCP connection to the destination. Return a connected
     /// <see cref="NetworkStream"/> the SDK will relay bytes over.
     /// </summary>
-    Task<NetworkStream> ConnectAsync(IPAddress destIp, string destDomain, ushort destPort, CancellationToken ct);
+    Task<NetworkStream> ConnectAsync(IPAddress? destIp, string? destDomain, ushort destPort, CancellationToken ct);
 
     /// <summary>
     /// Open a UDP association. Return the local endpoint the remote user will send its

@@ -54,7 +54,7 @@ public class ClientRelayPort
     /// <summary>HTTPS transport gateway hint for this tunnel.</summary>
     public HttpTransportEndpoint? HttpTransport { get; set; }
 
-    /// <summary>Upstream proxy URL that the HTTP proxy cascades through.</summary>
+    /// <summary>Upstream proxy URL that the HTTP proxy cascades through, and that UpstreamEnabled tunnels use.</summary>
     public string? CascadeUrl { get; set; }
 
     /// <summary>The parsed <see cref="CascadeUrl"/>, or null when none is set.</summary>

@@ -10,6 +10,9 @@ public class UserInfo
     public bool NeedUpdate { get; set; }
     public string[]? ServerCapabilities { get; set; }
 
+    /// <summary>This machine's public address as the server sees it.</summary>
+    public string? IpAddress { get; set; }
+
     /// <summary>amqp URI of the request-log broker.</summary>
     public string? RequestLogBroker { get; set; }
 }

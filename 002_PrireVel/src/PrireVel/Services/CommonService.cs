@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Threading.Channels;
+using Newtonsoft.Json;
 using PrireVel.StaticContent;
 
 namespace PrireVel.Services;
@@ -27,7 +29,27 @@ public static class CommonService
         StaticValues.globalLocalIp = new IPEndPoint(address, 0);
     }
 
-    /// <summary>Queues one request log record for upload.</summary>
+    /// <summary>
+    /// Request log records waiting for <see cref="RequestLogService"/>; the oldest are dropped
+    /// when the broker stays away too long.
+    /// </summary>
+    internal static readonly Channel<string> RequestLogs = Channel.CreateBounded<string>(
+        new BoundedChannelOptions(10000) { FullMode = BoundedChannelFullMode.DropOldest, SingleReader = true });
+
+    /// <summary>
+    /// Queues one request log record for upload: a public client (<paramref name="requestIp"/>) of
+    /// a tunnel reached <paramref name="destination"/> through this machine
+    /// (<paramref name="clientIp"/>, its public address). It also opens the data exchange of that
+    /// client on the tunnel, which its connection's end finishes.
+    /// </summary>
     public static void CreateRequestLogAndAddQueue(Guid guidId, string? clientIp, string destination, string requestIp,
-        DateTime dateTime, string? token, string protocolType) => throw new NotImplementedException("issue I");
+        DateTime dateTime, string? token, string protocolType)
+    {
+        StaticValues.dataExchanges.TryAdd(guidId.ToString() + requestIp, dateTime);
+        RequestLogs.Writer.TryWrite(JsonConvert.SerializeObject(new
+        {
+            UserDomainGuidId = guidId, ClientIp = clientIp, Destination = destination, RequestIp = requestIp,
+            Date = dateTime, TokenName = token, ProtocolType = protocolType
+        }));
+    }
 }

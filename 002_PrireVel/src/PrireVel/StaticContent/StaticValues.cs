@@ -49,7 +49,10 @@ public static class StaticValues
     /// <summary>Per-tunnel network binding (device or --net/--ip of the tunnel).</summary>
     public static ConcurrentDictionary<Guid, (NetworkInterface? Interface, IPEndPoint? Endpoint)> tunnelsNetwork = new();
 
-    /// <summary>Open data exchanges, keyed by tunnel id text followed by the client IP.</summary>
+    /// <summary>
+    /// Open data exchanges, keyed by tunnel id text followed by the public client's IP, with the
+    /// time the first request log of the exchange was made.
+    /// </summary>
     public static ConcurrentDictionary<string, DateTime> dataExchanges = new();
 
     public static void VpnActive() => vpnActive?.Invoke(null, EventArgs.Empty);

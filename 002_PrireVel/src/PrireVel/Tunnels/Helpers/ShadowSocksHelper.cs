@@ -482,8 +482,8 @@ public class ShadowSocksHelper : IAsyncDisposable
                 byte[]? chunk = await decryptor.DecryptNextChunkAsync(encryptedSource, ct).ConfigureAwait(false);
                 if (chunk == null || chunk.Length == 0) break;
 
-                if (_isRateLimiterForDownload)
-                    await _rateLimiterForDownload.WaitAsync(chunk.Length, ct).ConfigureAwait(false);
+                if (_isRateLimiterForUpload)
+                    await _rateLimiterForUpload.WaitAsync(chunk.Length, ct).ConfigureAwait(false);
 
                 await plainDest.WriteAsync(chunk, 0, chunk.Length, ct).ConfigureAwait(false);
                 // The client-to-target direction is counted as upload here.
@@ -505,8 +505,8 @@ public class ShadowSocksHelper : IAsyncDisposable
                 int read = await plainSource.ReadAsync(buffer, 0, DEFAULT_BUFFER_SIZE, ct).ConfigureAwait(false);
                 if (read == 0) break;
 
-                if (_isRateLimiterForUpload)
-                    await _rateLimiterForUpload.WaitAsync(read, ct).ConfigureAwait(false);
+                if (_isRateLimiterForDownload)
+                    await _rateLimiterForDownload.WaitAsync(read, ct).ConfigureAwait(false);
 
                 await encryptor.EncryptAndSendAsync(buffer, 0, read, encryptedDest, ct).ConfigureAwait(false);
                 // The target-to-client direction is counted as download.
@@ -738,48 +738,19 @@ public class ShadowSocksHelper : IAsyncDisposable
 
                                         if (result.RemoteEndPoint is not IPEndPoint respEp) continue;
 
-                                        int respLen = result.ReceivedBytes;
-                                        // 19 bytes covers the largest header: type (1) + IPv6 (16)
-                                        // + port (2).
-                                        byte[] responseBuffer = _bufferPool.Rent(19 + respLen);
-                                        try
-                                        {
-                                            int rOffset = 0;
-                                            if (respEp.AddressFamily == AddressFamily.InterNetwork)
-                                            {
-                                                responseBuffer[rOffset++] = 0x01;
-                                                respEp.Address.GetAddressBytes().CopyTo(responseBuffer, rOffset);
-                                                rOffset += 4;
-                                            }
-                                            else
-                                            {
-                                                responseBuffer[rOffset++] = 0x04;
-                                                respEp.Address.GetAddressBytes().CopyTo(responseBuffer, rOffset);
-                                                rOffset += 16;
-                                            }
+                                        // The relay's datagram is RSV RSV FRAG, then the
+                                        // target's address and port in the same form as the
+                                        // Shadowsocks header, then the payload.
+                                        if (result.ReceivedBytes < 10 || relayRecvBuf[2] != 0) continue;
+                                        int respLen = result.ReceivedBytes - 3 - (relayRecvBuf[3] switch { 1 => 6, 4 => 18, _ => 2 + relayRecvBuf[4] + 1 });
+                                        byte[] plainResponse = relayRecvBuf.AsSpan(3, result.ReceivedBytes - 3).ToArray();
 
-                                            responseBuffer[rOffset++] = (byte)(respEp.Port >> 8);
-                                            responseBuffer[rOffset++] = (byte)(respEp.Port & 0xFF);
+                                        if (_isRateLimiterForDownload)
+                                            await _rateLimiterForDownload.WaitAsync(respLen, state.Cts.Token).ConfigureAwait(false);
 
-                                            Buffer.BlockCopy(relayRecvBuf, 0, responseBuffer, rOffset, respLen);
-                                            rOffset += respLen;
-
-                                            // The rented buffer may be longer than the data, so an
-                                            // exact-size copy is what gets encrypted.
-                                            byte[] plainResponse = new byte[rOffset];
-                                            Buffer.BlockCopy(responseBuffer, 0, plainResponse, 0, rOffset);
-
-                                            if (_isRateLimiterForDownload)
-                                                await _rateLimiterForDownload.WaitAsync(respLen, state.Cts.Token).ConfigureAwait(false);
-
-                                            byte[] encrypted = _cipher.EncryptUdp(plainResponse);
-                                            await SendUdpReplyAsync(encrypted, clientEp, state.Cts.Token, reply).ConfigureAwait(false);
-                                            ReportBandwidth(respLen, false);
-                                        }
-                                        finally
-                                        {
-                                            _bufferPool.Return(responseBuffer);
-                                        }
+                                        byte[] encrypted = _cipher.EncryptUdp(plainResponse);
+                                        await SendUdpReplyAsync(encrypted, clientEp, state.Cts.Token, reply).ConfigureAwait(false);
+                                        ReportBandwidth(respLen, false);
                                     }
                                 }
                                 catch
@@ -805,7 +776,7 @@ public class ShadowSocksHelper : IAsyncDisposable
                 if (_isRateLimiterForUpload)
                     await _rateLimiterForUpload.WaitAsync(payload.Length, ct).ConfigureAwait(false);
 
-                await state.RelayClient.SendAsync(payload, state.RelayEp, ct).ConfigureAwait(false);
+                await state.RelayClient.SendAsync(new ReadOnlyMemory<byte>([0, 0, 0, .. PrireVel.Networking.ProxyConnector.EncodeAddress(targetAddress, targetPort), .. payload]), state.RelayEp, ct).ConfigureAwait(false);
                 ReportBandwidth(payload.Length, true);
                 return;
             }
@@ -816,7 +787,7 @@ public class ShadowSocksHelper : IAsyncDisposable
             if (!_udpSessions.TryGetValue(sessionKey, out var session))
             {
                 var udpClient = PoolNetworkScope.Current is null
-                    ? new UdpClient()
+                    ? new UdpClient(targetIp?.AddressFamily ?? AddressFamily.InterNetwork)
                     : MySocket.GetUdpClient(null);
                 udpClient.Client.ReceiveBufferSize = 262144;
                 udpClient.Client.SendBufferSize = 262144;
