@@ -41,6 +41,9 @@ public sealed class KcpSession : Stream
     private int remoteWindow = Window, readOffset, srtt, rttVariance, rto = 200;
     private bool tellWindow, broken;
 
+    /// <summary>The peer has sent at least one datagram.</summary>
+    public bool Heard { get; private set; }
+
     /// <param name="conv">Session id; both ends use the same.</param>
     /// <param name="output">Sends one datagram to the peer.</param>
     public KcpSession(uint conv, Func<byte[], Task> output)
@@ -114,6 +117,7 @@ public sealed class KcpSession : Stream
         {
             if (broken) return;
             lastInput = Now;
+            Heard = true;
             while (datagram.Length >= Overhead)
             {
                 if (BinaryPrimitives.ReadUInt32LittleEndian(datagram) != conv) break;

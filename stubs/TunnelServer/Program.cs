@@ -1,6 +1,8 @@
 // Stand-in for the tunnel service's server, which cannot be had here: the control API
-// (getsocketservers), the /socket control WebSocket and the tunnel relay (Relay.cs), driven by a
-// JSON file that lists the tokens it accepts and, per token, the tunnels it sends after sign-in.
+// (getsocketservers), the /socket control WebSocket, the tunnel relay (Relay.cs) and, when the
+// file has a "Gateway" ({"Port", "CertificateFile"}), the HTTPS transport gateway (Gateway.cs),
+// driven by a JSON file that lists the tokens it accepts and, per token, the tunnels it sends
+// after sign-in.
 //
 //   dotnet run --project stubs/TunnelServer -- [config.json] --urls http://127.0.0.1:7300
 //   curl -X POST http://127.0.0.1:7300/admin/tunnels/<UserDomainGuidId>/stop
@@ -20,6 +22,8 @@ builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 app.UseWebSockets();
 new TunnelRelay(config).Start(app.Lifetime.ApplicationStopping);
+if (config["Gateway"] is JsonObject gateway)
+    await TransportGateway.StartAsync(gateway, Path.GetDirectoryName(Path.GetFullPath(configPath))!, app.Lifetime.ApplicationStopping);
 
 app.MapGet("/api/getsocketservers", () => Results.Json(new[] { (string?)config["ControlHost"] ?? "127.0.0.1" }));
 

@@ -1,13 +1,13 @@
 // The tunnel relay of the stand-in server. For every relayed tunnel in the config it listens for
-// public clients on ServerIp:ServerListenerPort, and for the client's acceptors on the relay ports:
-// TCP on ConnectionInfo.Port and KCP on UDP ConnectionInfo.KcpPort. An acceptor's first line names
-// the tunnel and the token. Plain tunnels hand each public client to an idle relay connection,
-// writing the client's IP as a line; V3 (TCP) and V4 (KCP) links carry every public client as a
-// stream of frames: type u8 | stream u32 BE | length u16 BE | payload. Tunnels that carry datagrams
-// (udp, Shadowsocks) also take public datagrams on the public port and pass them to the tunnel's
-// datagram leg, which names itself with the same first line sent as a datagram to the UDP relay
-// port ConnectionInfo.Port; datagrams there carry the public client's address in front. Reachability
-// probes to that port are echoed.
+// public clients on ServerIp:ServerListenerPort, and for the client's acceptors on the relay ports,
+// all on 127.0.0.1: TCP on ConnectionInfo.Port and KCP on UDP ConnectionInfo.KcpPort. An
+// acceptor's first line names the tunnel and the token. Plain tunnels hand each public client to
+// an idle relay connection, writing the client's IP as a line; V3 (TCP) and V4 (KCP) links carry
+// every public client as a stream of frames: type u8 | stream u32 BE | length u16 BE | payload.
+// Tunnels that carry datagrams (udp, Shadowsocks) also take public datagrams on the public port
+// and pass them to the tunnel's datagram leg, which names itself with the same first line sent as
+// a datagram to the UDP relay port ConnectionInfo.Port; datagrams there carry the public client's
+// address in front. Reachability probes to that port are echoed.
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Net;
@@ -42,16 +42,18 @@ sealed class TunnelRelay(JsonObject config)
             var model = (string?)tunnel["TcpModel"];
             Listen(Address(tunnel["ServerIp"]), (int)tunnel["ServerListenerPort"]!, client => ServePublicAsync(id, model, client, token), token);
         }
-        foreach (var (host, port) in relayed.Select(t => ((string?)t["ConnectionInfo"]?["Host"], (int?)t["ConnectionInfo"]?["Port"] ?? 0)).Distinct())
-            if (port > 0) Listen(Address(host), port, client => ServeRelayAsync(client, token), token);
-        foreach (var (host, port) in relayed.Select(t => ((string?)t["ConnectionInfo"]?["Host"], (int?)t["ConnectionInfo"]?["KcpPort"] ?? 0)).Distinct())
-            if (port > 0) _ = ListenKcpAsync(Address(host), port, token);
+        // The relay ports are on 127.0.0.1 whatever host the tunnels name, so that a host that
+        // does not reach them natively can reach them through the gateway.
+        foreach (var port in relayed.Select(t => (int?)t["ConnectionInfo"]?["Port"] ?? 0).Distinct())
+            if (port > 0) Listen(IPAddress.Loopback, port, client => ServeRelayAsync(client, token), token);
+        foreach (var port in relayed.Select(t => (int?)t["ConnectionInfo"]?["KcpPort"] ?? 0).Distinct())
+            if (port > 0) _ = ListenKcpAsync(IPAddress.Loopback, port, token);
         var datagrams = relayed.Where(t => ((string?)t["ProtocolType"])?.ToLowerInvariant() is { } type
             && (type.Contains("udp") || type is "proxysocks" or "rotatingproxysocks")).ToList();
         foreach (var tunnel in datagrams)
             _ = ServePublicDatagramsAsync((Guid)tunnel["UserDomainGuidId"]!, Address(tunnel["ServerIp"]), (int)tunnel["ServerListenerPort"]!, token);
-        foreach (var (host, port) in datagrams.Select(t => ((string?)t["ConnectionInfo"]?["Host"], (int?)t["ConnectionInfo"]?["Port"] ?? 0)).Distinct())
-            if (port > 0) _ = ListenDatagramLegsAsync(Address(host), port, token);
+        foreach (var port in datagrams.Select(t => (int?)t["ConnectionInfo"]?["Port"] ?? 0).Distinct())
+            if (port > 0) _ = ListenDatagramLegsAsync(IPAddress.Loopback, port, token);
     }
 
     private static async Task ReceiveEachAsync(UdpClient socket, Func<UdpReceiveResult, Task> received, CancellationToken token)

@@ -77,11 +77,7 @@ public class ControlConnectionTests : IDisposable
     [Fact]
     public async Task The_control_connection_follows_the_proxy_option()
     {
-        var proxyPort = TestServers.FreePort();
-        var proxyConfig = Path.Combine(home, "tinyproxy.conf");
-        var proxyLog = Path.Combine(home, "tinyproxy.log");
-        File.WriteAllText(proxyConfig, $"Port {proxyPort}\nListen 127.0.0.1\nAllow 127.0.0.1\nBasicAuth user pass\nLogLevel Connect\nLogFile \"{proxyLog}\"\n");
-        var tinyproxy = await TestServers.StartAsync("tinyproxy", proxyPort, "-d", "-c", proxyConfig);
+        var (tinyproxy, proxyPort, proxyLog) = await TestServers.StartTinyproxyAsync(home);
         var (server, api) = await ProgramRunner.StartServerAsync(config);
         try
         {

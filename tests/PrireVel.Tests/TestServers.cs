@@ -41,6 +41,40 @@ internal static class TestServers
         throw new InvalidOperationException($"{fileName} did not listen on {port}: {await process.StandardError.ReadToEndAsync()}");
     }
 
+    /// <summary>Debian's tinyproxy with Basic authentication user:pass, logging each CONNECT to its log.</summary>
+    internal static async Task<(Process Process, int Port, string Log)> StartTinyproxyAsync(string directory)
+    {
+        var port = FreePort();
+        var config = Path.Combine(directory, "tinyproxy.conf");
+        var log = Path.Combine(directory, "tinyproxy.log");
+        File.WriteAllText(config, $"Port {port}\nListen 127.0.0.1\nAllow 127.0.0.1\nBasicAuth user pass\nLogLevel Connect\nLogFile \"{log}\"\n");
+        return (await StartAsync("tinyproxy", port, "-d", "-c", config), port, log);
+    }
+
+    /// <summary>Debian's dante SOCKS5 server with CONNECT and UDP ASSOCIATE, logging each to its log.</summary>
+    internal static async Task<(Process Process, int Port, string Log)> StartDanteAsync(string directory)
+    {
+        var port = FreePort();
+        var config = Path.Combine(directory, "danted.conf");
+        var log = Path.Combine(directory, "danted.log");
+        File.WriteAllText(config, $$"""
+            logoutput: {{log}}
+            internal: 127.0.0.1 port = {{port}}
+            external: 127.0.0.1
+            clientmethod: none
+            socksmethod: none
+            user.privileged: root
+            user.unprivileged: nobody
+            client pass { from: 0.0.0.0/0 to: 0.0.0.0/0 }
+            socks pass {
+              from: 0.0.0.0/0 to: 0.0.0.0/0
+              command: connect udpassociate udpreply
+              log: connect
+            }
+            """);
+        return (await StartAsync("danted", port, "-f", config), port, log);
+    }
+
     internal static void Stop(this Process process)
     {
         try { process.Kill(true); process.WaitForExit(2000); } catch { }

@@ -175,8 +175,10 @@ public class LocaltonetClient
             }
             catch (Exception ex) when (!lifetime.IsCancellationRequested)
             {
-                // Status text is console markup, so brackets in the message are escaped.
-                tunnel.TunnelStatus = "Failed: " + ex.Message.Replace("[", "[[").Replace("]", "]]");
+                // Status text is console markup, so brackets in the message are escaped. The root
+                // cause follows a wrapping error's message, e.g. a proxy's refusal of UDP.
+                var reason = ex.InnerException is null ? ex.Message : ex.Message + " " + ex.GetBaseException().Message;
+                tunnel.TunnelStatus = "Failed: " + reason.Replace("[", "[[").Replace("]", "]]");
                 AppLog.Error("LocaltonetClient", ex, $"Tunnel {tunnel.UserDomainGuidId} did not start.");
             }
             ReportStatus(tunnel);

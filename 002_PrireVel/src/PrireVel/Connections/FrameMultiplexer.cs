@@ -17,6 +17,9 @@ internal sealed class FrameMultiplexer(Stream link, Action<string, Stream> opene
     private readonly ConcurrentDictionary<uint, Channel> channels = new();
     private readonly SemaphoreSlim writing = new(1, 1);
 
+    /// <summary>At least one frame has come from the server.</summary>
+    internal bool Received { get; private set; }
+
     /// <summary>Reads frames until the link ends, then ends every stream on it.</summary>
     internal async Task RunAsync(CancellationToken token)
     {
@@ -29,6 +32,7 @@ internal sealed class FrameMultiplexer(Stream link, Action<string, Stream> opene
                 var id = BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(1));
                 var payload = new byte[BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(5))];
                 await link.ReadExactlyAsync(payload, token).ConfigureAwait(false);
+                Received = true;
                 channels.TryGetValue(id, out var channel);
                 switch ((FrameType)header[0])
                 {

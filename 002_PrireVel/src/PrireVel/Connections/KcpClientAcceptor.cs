@@ -2,6 +2,7 @@ using Kcp;
 using PrireVel.Event;
 using PrireVel.Interfaces;
 using PrireVel.Models;
+using PrireVel.Networking;
 
 namespace PrireVel.Connections;
 
@@ -34,10 +35,19 @@ public sealed class KcpClientAcceptor : IClientAcceptor
                 throw;
             }
             await using var link = KcpSession.Connect(udp, (uint)Random.Shared.Next());
-            await link.WriteAsync(RelayLink.Hello(clientRelayPort), linkToken).ConfigureAwait(false);
-            await new FrameMultiplexer(link, (ip, channel) =>
-                _multiPlexingChannelEventArgs?.Invoke(this, new MultiPlexingChannelEventArgs { Ip = ip, channel = channel }))
-                .RunAsync(linkToken).ConfigureAwait(false);
+            try
+            {
+                await link.WriteAsync(RelayLink.Hello(clientRelayPort), linkToken).ConfigureAwait(false);
+                await new FrameMultiplexer(link, (ip, channel) =>
+                    _multiPlexingChannelEventArgs?.Invoke(this, new MultiPlexingChannelEventArgs { Ip = ip, channel = channel }))
+                    .RunAsync(linkToken).ConfigureAwait(false);
+            }
+            catch (Exception) when (!link.Heard && !linkToken.IsCancellationRequested)
+            {
+                // The server never answered: KCP's datagrams move to the HTTPS gateway where one is advertised.
+                await ProxyTunnelRouting.TryUseHttpsDatagramAsync(clientRelayPort, "kcp", linkToken).ConfigureAwait(false);
+                throw;
+            }
         }, token);
     }
 

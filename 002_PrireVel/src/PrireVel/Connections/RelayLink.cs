@@ -42,6 +42,13 @@ internal static class RelayLink
         }
     }
 
+    /// <summary>
+    /// The relay closed a link before sending anything: in auto mode the next link tries the
+    /// HTTPS gateway first.
+    /// </summary>
+    internal static void NotReady(ClientRelayPort tunnel, NetworkStream link) =>
+        HttpTransportRouting.MarkReadinessFailure(tunnel.ConnectionInfo.Host, link.Socket, ProxyTunnelRouting.GatewayHost(tunnel), tunnel.HttpTransport);
+
     /// <summary>Reads one line a byte at a time, so that nothing after it is taken; null at the end of the stream.</summary>
     internal static async Task<string?> ReadLineAsync(Stream stream, CancellationToken token)
     {

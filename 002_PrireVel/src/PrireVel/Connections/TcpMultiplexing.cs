@@ -21,9 +21,17 @@ public sealed class TcpMultiplexing : IClientAcceptor
         _ = RelayLink.KeepAsync(clientRelayPort, nameof(TcpMultiplexing), async linkToken =>
         {
             await using var link = await RelayLink.ConnectAsync(clientRelayPort, linkToken).ConfigureAwait(false);
-            await new FrameMultiplexer(link, (ip, channel) =>
-                _multiPlexingChannelEventArgs?.Invoke(this, new MultiPlexingChannelEventArgs { Ip = ip, channel = channel }))
-                .RunAsync(linkToken).ConfigureAwait(false);
+            var mux = new FrameMultiplexer(link, (ip, channel) =>
+                _multiPlexingChannelEventArgs?.Invoke(this, new MultiPlexingChannelEventArgs { Ip = ip, channel = channel }));
+            try
+            {
+                await mux.RunAsync(linkToken).ConfigureAwait(false);
+            }
+            catch (EndOfStreamException) when (!mux.Received)
+            {
+                RelayLink.NotReady(clientRelayPort, link);
+                throw;
+            }
         }, token);
     }
 

@@ -26,8 +26,12 @@ public sealed class TcpNonMulti : IClientAcceptor
             NetworkStream stream = await RelayLink.ConnectAsync(clientRelayPort, linkToken).ConfigureAwait(false);
             try
             {
-                var ip = await RelayLink.ReadLineAsync(stream, linkToken).ConfigureAwait(false)
-                    ?? throw new IOException("The relay closed the idle connection.");
+                var ip = await RelayLink.ReadLineAsync(stream, linkToken).ConfigureAwait(false);
+                if (ip is null)
+                {
+                    RelayLink.NotReady(clientRelayPort, stream);
+                    throw new IOException("The relay closed the idle connection.");
+                }
                 _nonMultiStreamEventArgs?.Invoke(this, new NonMultiStreamEventArgs { Ip = ip, stream = stream });
             }
             catch

@@ -45,8 +45,9 @@ public sealed class ProxyOptions
         for (int i = 0; i < value.Length; i++)
             if (value[i] == '%' && (i + 2 >= value.Length || !Uri.IsHexDigit(value[i + 1]) || !Uri.IsHexDigit(value[i + 2])))
                 throw Invalid();
-        // A missing port defaults to 1080 for every scheme, including http and https.
-        var port = uri.Port < 0 ? 1080 : uri.Port;
+        // A missing port defaults to 1080 for every scheme, including http and https, although
+        // Uri fills in 80 or 443 for those.
+        var port = uri.Port < 0 || uri.IsDefaultPort && !authority.EndsWith(":" + uri.Port, StringComparison.Ordinal) ? 1080 : uri.Port;
         if (port is < 1 or > 65535)
             throw Invalid();
         string? username = null, password = null;
