@@ -123,3 +123,36 @@ internal sealed class RunningProgram : IDisposable
         Process.Dispose();
     }
 }
+
+/// <summary>
+/// A class fixture that runs the stand-in server with a config of its own and the program signed
+/// in to it, in a temporary home, until the tests of its class are done.
+/// </summary>
+public abstract class ServerAndProgram : IAsyncLifetime
+{
+    protected readonly CancellationTokenSource Stopping = new();
+    protected readonly string Home = ProgramRunner.TempDirectory();
+    private RunningProgram? program;
+
+    internal RunningProgram Server { get; private set; } = null!;
+
+    public abstract Task InitializeAsync();
+
+    /// <summary>Starts the server with this config and the program against it.</summary>
+    protected async Task StartAsync(string config)
+    {
+        var path = Path.Combine(Home, "tunnelserver.json");
+        File.WriteAllText(path, config);
+        (Server, var api) = await ProgramRunner.StartServerAsync(path);
+        program = ProgramRunner.Start(Home, new Dictionary<string, string> { ["TUNNEL_API_URL"] = api }, "--authtoken", ProgramRunner.Token);
+    }
+
+    public virtual Task DisposeAsync()
+    {
+        program?.Dispose();
+        Server?.Dispose();
+        Stopping.Cancel();
+        Directory.Delete(Home, true);
+        return Task.CompletedTask;
+    }
+}

@@ -10,14 +10,10 @@ namespace PrireVel.Tests;
 /// the default, V3 and V4 acceptors (the default one with Basic authentication and a download
 /// limit), a tcp tunnel to an echo server, and an HTTP origin on loopback.
 /// </summary>
-public sealed class RelayedTunnels : IAsyncLifetime
+public sealed class RelayedTunnels : ServerAndProgram
 {
     internal const int DownloadLimit = 200_000;
-    private readonly CancellationTokenSource cts = new();
-    private readonly string home = ProgramRunner.TempDirectory();
-    private RunningProgram? client;
 
-    internal RunningProgram Server { get; private set; } = null!;
     internal int OriginPort { get; private set; }
     internal Dictionary<string, int> PublicPorts { get; } = new()
     {
@@ -27,13 +23,12 @@ public sealed class RelayedTunnels : IAsyncLifetime
     /// <summary>The request line targets and Connection headers the origin saw.</summary>
     internal List<string> OriginRequests { get; } = new();
 
-    public async Task InitializeAsync()
+    public override async Task InitializeAsync()
     {
-        OriginPort = TestServers.StartOrigin(OriginRequests, cts.Token);
-        var echoPort = TestServers.StartEcho(cts.Token);
+        OriginPort = TestServers.StartOrigin(OriginRequests, Stopping.Token);
+        var echoPort = TestServers.StartEcho(Stopping.Token);
         var relay = $$"""{ "Host": "127.0.0.1", "Port": {{TestServers.FreePort()}}, "KcpPort": {{TestServers.FreePort()}} }""";
-        var config = Path.Combine(home, "tunnelserver.json");
-        File.WriteAllText(config, $$"""
+        await StartAsync($$"""
             {
               "ControlHost": "127.0.0.1",
               "Tokens": {
@@ -56,21 +51,10 @@ public sealed class RelayedTunnels : IAsyncLifetime
               }
             }
             """);
-        (Server, var api) = await ProgramRunner.StartServerAsync(config);
-        client = ProgramRunner.Start(home, new Dictionary<string, string> { ["TUNNEL_API_URL"] = api }, "--authtoken", ProgramRunner.Token);
         await Server.WaitForAsync("0000000000d1: idle connection");
         await Server.WaitForAsync("0000000000d3: V3 link");
         await Server.WaitForAsync("0000000000d4: V4 link");
         await Server.WaitForAsync("0000000000d5: idle connection");
-    }
-
-    public Task DisposeAsync()
-    {
-        client?.Dispose();
-        Server.Dispose();
-        cts.Cancel();
-        Directory.Delete(home, true);
-        return Task.CompletedTask;
     }
 }
 

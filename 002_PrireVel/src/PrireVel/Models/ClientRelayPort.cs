@@ -61,6 +61,9 @@ public class ClientRelayPort
     [Newtonsoft.Json.JsonIgnore, System.Text.Json.Serialization.JsonIgnore]
     public ProxyOptions? Cascade => string.IsNullOrWhiteSpace(CascadeUrl) ? null : ProxyOptions.Parse(CascadeUrl);
 
+    /// <summary>REALITY settings of a proxyvlessreality tunnel; its VLESS user id is BasicAuthenticationPassword.</summary>
+    public VlessServer.Configuration.RealityOptions? Reality { get; set; }
+
     public bool BasicAuthentication { get; set; }
     public string? BasicAuthenticationUsername { get; set; }
     public string? BasicAuthenticationPassword { get; set; }

@@ -6,6 +6,9 @@ using PrireVel.Connections;
 using PrireVel.Models;
 using PrireVel.Networking;
 using PrireVel.Tunnels.Helpers;
+using VlessServer.Configuration;
+using VlessServer.Core;
+using VlessServer.Utilities;
 
 namespace PrireVel.Tunnels;
 
@@ -45,7 +48,10 @@ internal static class TunnelRunner
                     RelayDatagrams(tunnel, (packet, client, reply) => shadowsocks.HandlePoolDatagramAsync(packet, client, "", reply, token), token);
                 break;
             case "proxyvlessreality":
-                throw new NotImplementedException("issue G");
+                var reality = StartReality(tunnel, clientRelay, token);
+                if (!clientRelay)
+                    Serve(tunnel, false, (_, stream) => ForwardAsync(tunnel, stream, "127.0.0.1", reality, token), token);
+                break;
             default:
                 if (kind.Contains("udp"))
                 {
@@ -54,7 +60,7 @@ internal static class TunnelRunner
                     else RelayDatagrams(tunnel, forwarder.SendAsync, token);
                     break;
                 }
-                Serve(tunnel, clientRelay, (_, stream) => ForwardAsync(tunnel, stream, token), token);
+                Serve(tunnel, clientRelay, (_, stream) => ForwardAsync(tunnel, stream, tunnel.LocalIp ?? "127.0.0.1", tunnel.Port, token), token);
                 break;
         }
     }
@@ -212,15 +218,43 @@ internal static class TunnelRunner
         }
     }
 
-    /// <summary>Carries one public client's stream to the tunnel's local service.</summary>
-    private static async Task ForwardAsync(ClientRelayPort tunnel, Stream stream, CancellationToken token)
+    /// <summary>
+    /// Starts the tunnel's VLESS REALITY server: for a client-relay tunnel on this machine at
+    /// ServerIp:ServerListenerPort, otherwise on a loopback port that the public streams are
+    /// forwarded to, which it returns.
+    /// </summary>
+    private static int StartReality(ClientRelayPort tunnel, bool clientRelay, CancellationToken token)
+    {
+        var settings = tunnel.Reality ?? throw new InvalidOperationException("The tunnel has no REALITY settings.");
+        if (!Guid.TryParse(tunnel.BasicAuthenticationPassword, out var userId))
+            throw new InvalidOperationException("The tunnel's VLESS user id (BasicAuthenticationPassword) is not a UUID.");
+        var address = clientRelay && IPAddress.TryParse(tunnel.ServerIp, out var ip) ? ip : clientRelay ? IPAddress.Any : IPAddress.Loopback;
+        if (clientRelay) settings.Port = tunnel.ServerListenerPort;
+        else
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            settings.Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+        }
+        var server = new RealityServer(new VlessServerOptions
+        {
+            Reality = settings, ListenInterface = address.ToString(), ClientRelayPort = tunnel, IsClientRelay = clientRelay, UserId = userId
+        }, new Logger());
+        token.Register(server.Dispose);
+        _ = server.StartAsync(token);
+        return settings.Port;
+    }
+
+    /// <summary>Carries one public client's stream to a service on this machine.</summary>
+    private static async Task ForwardAsync(ClientRelayPort tunnel, Stream stream, string host, int port, CancellationToken token)
     {
         using (stream)
         using (var local = MySocket.GetTcpClient(tunnel.UserDomainGuidId))
         {
             try
             {
-                await local.ConnectAsync(tunnel.LocalIp ?? "127.0.0.1", tunnel.Port, token).ConfigureAwait(false);
+                await local.ConnectAsync(host, port, token).ConfigureAwait(false);
                 var target = local.GetStream();
                 // The client's end of stream reaches the service as a FIN; the exchange ends when
                 // the service closes.

@@ -10,6 +10,9 @@ public class VlessServerOptions
 {
     public RealityOptions? Reality { get; set; }
 
+    /// <summary>The VLESS user id that requests must carry.</summary>
+    public Guid UserId { get; set; }
+
     /// <summary>Address to listen on.</summary>
     public string ListenInterface { get; set; } = "0.0.0.0";
 

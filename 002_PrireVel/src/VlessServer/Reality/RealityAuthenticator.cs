@@ -110,15 +110,12 @@ public class RealityAuthenticator
                 return false;
             }
 
-            // Bytes 8 to 15 carry the short ID padded with trailing zeros, so bytes 0A 0B 00...
-            // become "0a0b".
-            var shortIdBytes = plaintext[8..16].AsSpan().TrimEnd((byte)0);
-            var shortIdHex = Convert.ToHexString(shortIdBytes).ToLowerInvariant();
+            // Bytes 8 to 15 carry the short ID padded with trailing zeros, so a configured "0a0b"
+            // matches bytes 0A 0B 00..., and "ab00" matches AB 00 00... as it must.
+            var shortIdHex = Convert.ToHexString(plaintext, 8, 8);
             _logger?.Debug("  Auth: validating short id");
             // An empty configured ID matches a payload whose short ID bytes are all zero.
-            return _shortIds.Any(s =>
-                (string.IsNullOrEmpty(s) && string.IsNullOrEmpty(shortIdHex)) ||
-                s.Equals(shortIdHex, StringComparison.OrdinalIgnoreCase));
+            return _shortIds.Any(s => s.PadRight(16, '0').Equals(shortIdHex, StringComparison.OrdinalIgnoreCase));
         }
         catch (CryptographicException ex)
         {

@@ -227,7 +227,7 @@ namespace VlessServer.Relay
                             var portal = _options?.ClientRelayPort;
                             s.UdpClient = portal != null
                                 ? MySocket.GetUdpClient(portal.UserDomainGuidId, null)
-                                : new UdpClient(s.RemoteEndPoint?.AddressFamily ?? AddressFamily.InterNetwork);
+                                : MySocket.GetUdpClient(null, s.RemoteEndPoint?.AddressFamily ?? AddressFamily.InterNetwork);
                             // Send the first datagram right away when the frame carries one
                             if (hasData && offset + 2 <= length)
                             {

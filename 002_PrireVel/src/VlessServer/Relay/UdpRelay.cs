@@ -63,7 +63,7 @@ public class UdpRelay
 
                     _udpClient = relayPort is not null
                         ? MySocket.GetUdpClient(relayPort.UserDomainGuidId)
-                        : new UdpClient(targetEndpoint.AddressFamily);
+                        : MySocket.GetUdpClient(null, targetEndpoint.AddressFamily);
                 }
 
                 _logger?.Info($"UdpRelay started: {_targetAddress}:{_targetPort} → {targetEndpoint}");

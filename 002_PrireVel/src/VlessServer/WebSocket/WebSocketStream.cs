@@ -3,9 +3,13 @@ using VlessServer.Reality;
 namespace VlessServer.WebSocket;
 
 /// <summary>
-/// VLESS over WebSocket: the payload of the frames as a stream.
+/// VLESS over WebSocket: the payload of the frames as a stream, into which the VLESS header
+/// parser pushes back what it read too far. The WebSocket transport that would make one is not
+/// part of this program.
 /// </summary>
-public class WebSocketStream : PendingStream
+public abstract class WebSocketStream : BufferedNetworkStream
 {
-    public void InjectRemainingData(byte[] buffer, int offset, int count) => throw new NotImplementedException("issue G");
+    protected WebSocketStream(Stream inner) : base(inner)
+    {
+    }
 }
