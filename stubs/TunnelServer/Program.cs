@@ -1,8 +1,9 @@
 // Stand-in for the tunnel service's server, which cannot be had here: the control API
-// (getsocketservers), the /socket control WebSocket, the tunnel relay (Relay.cs) and, when the
-// file has a "Gateway" ({"Port", "CertificateFile"}), the HTTPS transport gateway (Gateway.cs),
-// driven by a JSON file that lists the tokens it accepts and, per token, the tunnels it sends
-// after sign-in.
+// (getsocketservers), the /socket control WebSocket, the tunnel relay (Relay.cs), the tunnel-pool
+// relay (PoolRelay.cs, with "PoolRelay" in the file) and the HTTPS transport gateway (Gateway.cs,
+// with "Gateway": {"Port", "CertificateFile"}), driven by a JSON file that lists the tokens it
+// accepts and, per token, the tunnels it sends after sign-in.
+//   curl -X POST http://127.0.0.1:7300/admin/send/<Method> -d '<Data JSON>'   sends a message to the client
 //
 //   dotnet run --project stubs/TunnelServer -- [config.json] --urls http://127.0.0.1:7300
 //   curl -X POST http://127.0.0.1:7300/admin/tunnels/<UserDomainGuidId>/stop
@@ -22,6 +23,8 @@ builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 app.UseWebSockets();
 new TunnelRelay(config).Start(app.Lifetime.ApplicationStopping);
+if (config["PoolRelay"] is JsonObject poolRelay)
+    new PoolRelay(poolRelay).Start(app.Lifetime.ApplicationStopping);
 if (config["Gateway"] is JsonObject gateway)
     await TransportGateway.StartAsync(gateway, Path.GetDirectoryName(Path.GetFullPath(configPath))!, app.Lifetime.ApplicationStopping);
 
@@ -46,6 +49,15 @@ app.MapPost("/admin/tunnels/{id:guid}/stop", async (Guid id) =>
         if (await session.StopTunnelAsync(id))
             return Results.Ok();
     return Results.NotFound();
+});
+
+// Sends one server-to-client message, its Data the request body, to every signed-in client.
+app.MapPost("/admin/send/{method}", async (string method, HttpRequest request) =>
+{
+    var data = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync()) ?? new JsonObject();
+    foreach (var session in sessions.Values)
+        await session.SendToClientAsync(method, data);
+    return sessions.IsEmpty ? Results.NotFound() : Results.Ok();
 });
 
 app.Run();
@@ -110,6 +122,8 @@ sealed class ControlSession(WebSocket socket, JsonObject config, ConcurrentDicti
             await SendAsync("StopTunnel", new JsonObject { ["UserDomainGuidId"] = id }, CancellationToken.None);
         return owned;
     }
+
+    public Task SendToClientAsync(string method, JsonNode data) => SendAsync(method, data.DeepClone(), CancellationToken.None);
 
     private async Task SendAsync(string method, JsonNode data, CancellationToken token)
     {

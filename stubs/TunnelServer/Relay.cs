@@ -226,7 +226,7 @@ sealed class TunnelRelay(JsonObject config)
             {
                 FrameLink? link;
                 while (!links.TryGetValue(id, out link)) await Task.Delay(100, wait.Token);
-                await link.OpenAsync(ip, client, token);
+                await Pipes.TcpAsync(client, await link.OpenAsync(ip), token);
                 return;
             }
             var connections = idle.GetOrAdd(id, _ => Channel.CreateUnbounded<NetworkStream>());
@@ -273,30 +273,19 @@ sealed class TunnelRelay(JsonObject config)
     }
 }
 
-/// <summary>The server side of a frame link: one stream per public client.</summary>
+/// <summary>
+/// The server side of a frame link: streams the server opens (one per public client or pool flow)
+/// and streams the other side opens (pool ingress flows).
+/// </summary>
 sealed class FrameLink(Stream link)
 {
-    private const byte Open = 0, Data = 1, Fin = 2, Pause = 3, Resume = 4;
-    private const int PauseAbove = 1 << 20, ResumeBelow = 256 << 10;
+    public const byte Open = 0, Data = 1, Fin = 2, Pause = 3, Resume = 4;
     private readonly SemaphoreSlim writing = new(1, 1);
-    private readonly ConcurrentDictionary<uint, PublicStream> streams = new();
+    private readonly ConcurrentDictionary<uint, LinkStream> streams = new();
     private int nextId;
 
-    private sealed class PublicStream(Socket client)
-    {
-        public readonly Socket Client = client;
-        public readonly Channel<byte[]?> Down = Channel.CreateUnbounded<byte[]?>();
-        public int Unread;
-        public bool PausedPeer;
-        public TaskCompletionSource Resumed = Done();
-    }
-
-    private static TaskCompletionSource Done()
-    {
-        var done = new TaskCompletionSource();
-        done.SetResult();
-        return done;
-    }
+    /// <summary>Called with the Open payload of each stream the other side opens.</summary>
+    public Action<string, LinkStream>? Accepted { get; init; }
 
     public async Task RunAsync(CancellationToken token)
     {
@@ -309,113 +298,182 @@ sealed class FrameLink(Stream link)
                 var id = BinaryPrimitives.ReadUInt32BigEndian(header.AsSpan(1));
                 var payload = new byte[BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(5))];
                 await link.ReadExactlyAsync(payload, token);
-                if (!streams.TryGetValue(id, out var stream)) continue;
-                switch (header[0])
+                if (header[0] == Open)
                 {
-                    case Data:
-                        bool pause;
-                        lock (stream)
-                        {
-                            stream.Unread += payload.Length;
-                            pause = !stream.PausedPeer && stream.Unread > PauseAbove;
-                            stream.PausedPeer |= pause;
-                        }
-                        stream.Down.Writer.TryWrite(payload);
-                        if (pause) _ = SendAsync(Pause, id, []);
-                        break;
-                    case Fin:
-                        stream.Down.Writer.TryWrite(null);
-                        break;
-                    case Pause:
-                        lock (stream) if (stream.Resumed.Task.IsCompleted) stream.Resumed = new(TaskCreationOptions.RunContinuationsAsynchronously);
-                        break;
-                    case Resume:
-                        lock (stream) stream.Resumed.TrySetResult();
-                        break;
+                    var opened = streams[id] = new LinkStream(this, id);
+                    if (Accepted is null) await opened.FinishAsync();
+                    else Accepted(Encoding.UTF8.GetString(payload), opened);
                 }
+                else if (streams.TryGetValue(id, out var stream))
+                    stream.Receive(header[0], payload);
             }
         }
         finally
         {
-            foreach (var stream in streams.Values)
-            {
-                stream.Client.Close(0);
-                stream.Resumed.TrySetResult();
-            }
+            foreach (var stream in streams.Values) stream.Abort();
         }
     }
 
-    private async Task SendAsync(byte type, uint id, byte[] payload)
+    public async Task<LinkStream> OpenAsync(string payload)
+    {
+        var stream = new LinkStream(this, (uint)Interlocked.Increment(ref nextId));
+        streams[stream.Id] = stream;
+        await SendAsync(Open, stream.Id, Encoding.UTF8.GetBytes(payload));
+        return stream;
+    }
+
+    public void Forget(LinkStream stream) => streams.TryRemove(stream.Id, out _);
+
+    public async Task SendAsync(byte type, uint id, ReadOnlyMemory<byte> payload)
     {
         var frame = new byte[7 + payload.Length];
         frame[0] = type;
         BinaryPrimitives.WriteUInt32BigEndian(frame.AsSpan(1), id);
         BinaryPrimitives.WriteUInt16BigEndian(frame.AsSpan(5), (ushort)payload.Length);
-        payload.CopyTo(frame, 7);
+        payload.CopyTo(frame.AsMemory(7));
         await writing.WaitAsync();
         try { await link.WriteAsync(frame); }
         finally { writing.Release(); }
     }
+}
 
-    public async Task OpenAsync(string ip, Socket client, CancellationToken token)
+/// <summary>One stream of a frame link: Data frames in and out, Pause above 1 MiB unread, Resume below 256 KiB.</summary>
+sealed class LinkStream(FrameLink link, uint id)
+{
+    private const int PauseAbove = 1 << 20, ResumeBelow = 256 << 10;
+    private readonly Channel<byte[]> received = Channel.CreateUnbounded<byte[]>();
+    private int unread;
+    private bool pausedPeer;
+    private TaskCompletionSource resumed = Done();
+
+    public uint Id { get; } = id;
+
+    private static TaskCompletionSource Done()
     {
-        var id = (uint)Interlocked.Increment(ref nextId);
-        var stream = new PublicStream(client);
-        streams[id] = stream;
-        // A failure in one direction ends the other.
-        using var both = CancellationTokenSource.CreateLinkedTokenSource(token);
-        async Task GuardAsync(Task direction)
+        var done = new TaskCompletionSource();
+        done.SetResult();
+        return done;
+    }
+
+    public void Receive(byte type, byte[] payload)
+    {
+        switch (type)
         {
-            try { await direction; }
+            case FrameLink.Data:
+                bool pause;
+                lock (received)
+                {
+                    unread += payload.Length;
+                    pause = !pausedPeer && unread > PauseAbove;
+                    pausedPeer |= pause;
+                }
+                received.Writer.TryWrite(payload);
+                if (pause) _ = link.SendAsync(FrameLink.Pause, Id, Array.Empty<byte>());
+                break;
+            case FrameLink.Fin:
+                received.Writer.TryComplete();
+                break;
+            case FrameLink.Pause:
+                lock (received) if (resumed.Task.IsCompleted) resumed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+                break;
+            case FrameLink.Resume:
+                lock (received) resumed.TrySetResult();
+                break;
+        }
+    }
+
+    public void Abort()
+    {
+        received.Writer.TryComplete();
+        lock (received) resumed.TrySetResult();
+    }
+
+    /// <summary>The next Data frame; null after the other side's Fin.</summary>
+    public async Task<byte[]?> ReceiveAsync(CancellationToken token)
+    {
+        if (!await received.Reader.WaitToReadAsync(token) || !received.Reader.TryRead(out var payload)) return null;
+        bool resume;
+        lock (received)
+        {
+            unread -= payload.Length;
+            resume = pausedPeer && unread < ResumeBelow;
+            if (resume) pausedPeer = false;
+        }
+        if (resume) await link.SendAsync(FrameLink.Resume, Id, Array.Empty<byte>());
+        return payload;
+    }
+
+    public async Task SendAsync(ReadOnlyMemory<byte> data, CancellationToken token)
+    {
+        for (var offset = 0; offset < data.Length; offset += ushort.MaxValue)
+        {
+            Task hold;
+            lock (received) hold = resumed.Task;
+            await hold.WaitAsync(token);
+            await link.SendAsync(FrameLink.Data, Id, data.Slice(offset, Math.Min(ushort.MaxValue, data.Length - offset)));
+        }
+    }
+
+    public Task FinishAsync() => link.SendAsync(FrameLink.Fin, Id, Array.Empty<byte>());
+
+    public void Forget() => link.Forget(this);
+}
+
+/// <summary>Copies between the ends of a relayed connection, passing each end of stream on.</summary>
+static class Pipes
+{
+    /// <summary>Runs both directions; a failure in one ends the other.</summary>
+    private static async Task BothAsync(Func<CancellationToken, Task> one, Func<CancellationToken, Task> other, CancellationToken token)
+    {
+        using var both = CancellationTokenSource.CreateLinkedTokenSource(token);
+        async Task GuardAsync(Func<CancellationToken, Task> direction)
+        {
+            try { await direction(both.Token); }
             catch (Exception) { both.Cancel(); }
         }
+        await Task.WhenAll(GuardAsync(one), GuardAsync(other));
+    }
+
+    /// <summary>A public TCP client and a link stream.</summary>
+    public static async Task TcpAsync(Socket client, LinkStream stream, CancellationToken token)
+    {
         try
         {
-            await SendAsync(Open, id, Encoding.UTF8.GetBytes(ip));
-            await Task.WhenAll(GuardAsync(UpAsync(id, stream, both.Token)), GuardAsync(DownAsync(id, stream, both.Token)));
+            await BothAsync(async t =>
+            {
+                var buffer = new byte[ushort.MaxValue];
+                int read;
+                while ((read = await client.ReceiveAsync(buffer, t)) > 0)
+                    await stream.SendAsync(buffer.AsMemory(0, read), t);
+                await stream.FinishAsync();
+            }, async t =>
+            {
+                while (await stream.ReceiveAsync(t) is { } payload)
+                    await client.SendAsync(payload, t);
+                client.Shutdown(SocketShutdown.Send);
+            }, token);
         }
-        catch (Exception) { }
         finally
         {
-            streams.TryRemove(id, out _);
+            stream.Forget();
             client.Dispose();
         }
     }
 
-    /// <summary>Public client to the tunnel client, held while it asks for a pause.</summary>
-    private async Task UpAsync(uint id, PublicStream stream, CancellationToken token)
+    /// <summary>Two link streams, frame by frame, so datagrams keep their bounds.</summary>
+    public static async Task StreamsAsync(LinkStream a, LinkStream b, CancellationToken token)
     {
-        var buffer = new byte[ushort.MaxValue];
-        int read;
-        while ((read = await stream.Client.ReceiveAsync(buffer, token)) > 0)
+        static async Task CopyAsync(LinkStream from, LinkStream to, CancellationToken token)
         {
-            Task resumed;
-            lock (stream) resumed = stream.Resumed.Task;
-            await resumed.WaitAsync(token);
-            await SendAsync(Data, id, buffer[..read]);
+            while (await from.ReceiveAsync(token) is { } payload)
+                await to.SendAsync(payload, token);
+            await to.FinishAsync();
         }
-        await SendAsync(Fin, id, []);
-    }
-
-    /// <summary>Tunnel client to the public client; its Fin becomes a half close.</summary>
-    private async Task DownAsync(uint id, PublicStream stream, CancellationToken token)
-    {
-        await foreach (var payload in stream.Down.Reader.ReadAllAsync(token))
+        try { await BothAsync(t => CopyAsync(a, b, t), t => CopyAsync(b, a, t), token); }
+        finally
         {
-            if (payload is null)
-            {
-                stream.Client.Shutdown(SocketShutdown.Send);
-                return;
-            }
-            await stream.Client.SendAsync(payload, token);
-            bool resume;
-            lock (stream)
-            {
-                stream.Unread -= payload.Length;
-                resume = stream.PausedPeer && stream.Unread < ResumeBelow;
-                if (resume) stream.PausedPeer = false;
-            }
-            if (resume) await SendAsync(Resume, id, []);
+            a.Forget();
+            b.Forget();
         }
     }
 }

@@ -132,9 +132,11 @@ public abstract class ServerAndProgram : IAsyncLifetime
 {
     protected readonly CancellationTokenSource Stopping = new();
     protected readonly string Home = ProgramRunner.TempDirectory();
-    private RunningProgram? program;
-
     internal RunningProgram Server { get; private set; } = null!;
+    internal RunningProgram Program { get; private set; } = null!;
+
+    /// <summary>The server's API base, http://127.0.0.1:port/api/.</summary>
+    internal string Api { get; private set; } = "";
 
     public abstract Task InitializeAsync();
 
@@ -143,13 +145,13 @@ public abstract class ServerAndProgram : IAsyncLifetime
     {
         var path = Path.Combine(Home, "tunnelserver.json");
         File.WriteAllText(path, config);
-        (Server, var api) = await ProgramRunner.StartServerAsync(path);
-        program = ProgramRunner.Start(Home, new Dictionary<string, string> { ["TUNNEL_API_URL"] = api }, "--authtoken", ProgramRunner.Token);
+        (Server, Api) = await ProgramRunner.StartServerAsync(path);
+        Program = ProgramRunner.Start(Home, new Dictionary<string, string> { ["TUNNEL_API_URL"] = Api }, "--authtoken", ProgramRunner.Token);
     }
 
     public virtual Task DisposeAsync()
     {
-        program?.Dispose();
+        Program?.Dispose();
         Server?.Dispose();
         Stopping.Cancel();
         Directory.Delete(Home, true);

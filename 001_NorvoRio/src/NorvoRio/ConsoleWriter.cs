@@ -2,6 +2,7 @@ using linker.messenger.entry;
 using linker.messenger.tuntap;
 using PrireVel.Models;
 using PrireVel.StaticContent;
+using PrireVel.Services.TunnelPools;
 using Spectre.Console;
 using System;
 using System.Collections.Generic;
@@ -257,7 +258,7 @@ namespace NorvoRio
             }
 
 
-            var tunnels = StaticValues.sessionStatus?.UserTunnel?.Values;
+            var tunnels = StaticValues.sessionStatus?.UserTunnel?.Values.Concat(PoolBackendDisplay.Snapshot());
             if (tunnels != null)
             {
                 // Each tunnel is wrapped in its own try, so one malformed entry drops only its own
@@ -421,7 +422,7 @@ namespace NorvoRio
                     }
 
                     // Snapshot current state
-                    var tunnels = StaticValues.sessionStatus?.UserTunnel?.Values;
+                    var tunnels = StaticValues.sessionStatus?.UserTunnel?.Values.Concat(PoolBackendDisplay.Snapshot());
                     // A fresh set is built every pass and then replaces openNow. Any key present
                     // before but missing now is reported as DELETED exactly once.
                     var next = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -532,7 +533,7 @@ namespace NorvoRio
 
         private void SeedOpenSetSilently(Dictionary<string, string> openNow)
         {
-            var tunnels = StaticValues.sessionStatus?.UserTunnel?.Values;
+            var tunnels = StaticValues.sessionStatus?.UserTunnel?.Values.Concat(PoolBackendDisplay.Snapshot());
             if (tuntapTransfer != null && tuntapClientStore != null)
             {
                 var label = $"VPN {tuntapClientStore.Info?.Name} {tuntapClientStore.Info?.IP}";

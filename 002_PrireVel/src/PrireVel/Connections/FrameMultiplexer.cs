@@ -9,13 +9,15 @@ namespace PrireVel.Connections;
 /// One relay link carrying many public clients' streams in frames of
 /// <c>type u8 | stream u32 BE | length u16 BE | payload</c> (<see cref="FrameType"/>). The server
 /// opens a stream with the public client's IP; Fin ends a stream from either side; a receiver with
-/// more than 1 MiB unread on a stream sends Pause, and Resume once it is below 256 KiB.
+/// more than 1 MiB unread on a stream sends Pause, and Resume once it is below 256 KiB. A pool
+/// ingress opens streams itself, with ids that have the high bit set.
 /// </summary>
 internal sealed class FrameMultiplexer(Stream link, Action<string, Stream> opened)
 {
     private const int HeaderSize = 7, PauseAbove = 1 << 20, ResumeBelow = 256 << 10;
     private readonly ConcurrentDictionary<uint, Channel> channels = new();
     private readonly SemaphoreSlim writing = new(1, 1);
+    private int nextId;
 
     /// <summary>At least one frame has come from the server.</summary>
     internal bool Received { get; private set; }
@@ -64,6 +66,19 @@ internal sealed class FrameMultiplexer(Stream link, Action<string, Stream> opene
                 }
         }
     }
+
+    /// <summary>Opens a stream to the other side, with its Open payload.</summary>
+    internal async Task<Stream> OpenAsync(string payload, CancellationToken token)
+    {
+        var id = 0x80000000u | (uint)Interlocked.Increment(ref nextId);
+        var channel = channels[id] = new Channel(this, id);
+        await SendAsync(FrameType.Open, id, Encoding.UTF8.GetBytes(payload), token).ConfigureAwait(false);
+        return channel;
+    }
+
+    /// <summary>The next Data frame of a stream whole, as one datagram; null at its end.</summary>
+    internal static ValueTask<byte[]?> ReceiveDatagramAsync(Stream stream, CancellationToken token) =>
+        ((Channel)stream).ReceiveFrameAsync(token);
 
     private async Task SendAsync(FrameType type, uint id, ReadOnlyMemory<byte> payload, CancellationToken token)
     {
@@ -131,6 +146,26 @@ internal sealed class FrameMultiplexer(Stream link, Action<string, Stream> opene
             {
                 if (!pause) resumed.TrySetResult();
                 else if (resumed.Task.IsCompleted) resumed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            }
+        }
+
+        internal async ValueTask<byte[]?> ReceiveFrameAsync(CancellationToken token)
+        {
+            while (true)
+            {
+                Task wait;
+                lock (received)
+                {
+                    if (received.Count > 0)
+                    {
+                        var frame = received.Dequeue();
+                        unread -= frame.Length;
+                        return frame;
+                    }
+                    if (ended) return null;
+                    wait = (arrived = new(TaskCreationOptions.RunContinuationsAsynchronously)).Task;
+                }
+                await wait.WaitAsync(token).ConfigureAwait(false);
             }
         }
 

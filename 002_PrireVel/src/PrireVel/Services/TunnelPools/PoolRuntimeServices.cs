@@ -225,7 +225,9 @@ internal sealed class PoolNetworkScope : IDisposable
         var matched = false;
         foreach (var rule in rules)
         {
-            if (IPNetwork2.TryParse(rule, out var network))
+            // A bare address is that one host, not the classful network IPNetwork2 would guess.
+            var text = IPAddress.TryParse(rule.Trim(), out var host) ? $"{host}/{(host.AddressFamily == AddressFamily.InterNetwork ? 32 : 128)}" : rule;
+            if (IPNetwork2.TryParse(text, out var network))
             {
                 resolved ??= IPAddress.TryParse(address, out var parsed)
                     ? [parsed] : await Dns.GetHostAddressesAsync(address).ConfigureAwait(false);
@@ -348,8 +350,17 @@ internal sealed class RuntimeBackendSession(Guid sessionId, CancellationToken li
         }
         if (process == "SetPoolIngressV1")
         {
-            var command = JsonSerializer.Deserialize<SetPoolIngress>(body, PoolRuntimeProtocol.Json)
-                ?? throw Invalid("Invalid ingress command.");
+            SetPoolIngress? command;
+            try
+            {
+                command = JsonSerializer.Deserialize<SetPoolIngress>(body, PoolRuntimeProtocol.Json);
+            }
+            catch (JsonException)
+            {
+                throw Invalid("Invalid ingress command.");
+            }
+            if (command?.Identity is null || command.Route?.Definition is null)
+                throw Invalid("Invalid ingress command.");
             if (command.Identity.SessionId != sessionId || command.Identity.TunnelId != command.Route.Definition.TunnelId)
             {
                 throw Invalid("Ingress control session mismatch.");

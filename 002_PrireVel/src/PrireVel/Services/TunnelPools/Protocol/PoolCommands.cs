@@ -52,9 +52,18 @@ public sealed class SetPoolIngress
     public PoolIngressRoute Route { get; set; } = new();
 }
 
+/// <summary>
+/// Where an ingress passes its tunnel's clients: the pool's relay, reached as a backend reaches it.
+/// </summary>
 public sealed class PoolIngressRoute
 {
     public PoolIngressDefinition Definition { get; set; } = new();
+    public PoolTransportGrant Connect { get; set; } = new();
+    public string RelayHost { get; set; } = "";
+    public int RelayPort { get; set; }
+
+    /// <summary>Hex SHA-256 of the relay's certificate.</summary>
+    public string CertificateSha256 { get; set; } = "";
 }
 
 public sealed class PoolIngressDefinition
@@ -64,6 +73,8 @@ public sealed class PoolIngressDefinition
 
 public static class PoolSecrets
 {
-    /// <summary>Constant-time comparison.</summary>
-    public static bool Equal(string? a, string? b) => throw new NotImplementedException("issue H");
+    /// <summary>Constant-time comparison; an empty or missing secret equals nothing.</summary>
+    public static bool Equal(string? a, string? b) =>
+        !string.IsNullOrEmpty(a) && !string.IsNullOrEmpty(b) &&
+        System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(System.Text.Encoding.UTF8.GetBytes(a), System.Text.Encoding.UTF8.GetBytes(b));
 }
