@@ -55,6 +55,18 @@ app.MapPost("/admin/tunnels/{id:guid}/stop", async (Guid id) =>
 app.MapPost("/admin/send/{method}", async (string method, HttpRequest request) =>
 {
     var data = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync()) ?? new JsonObject();
+    // The VPN secrets go out encrypted, as the program decrypts them: base64 of nonce, AES-256-GCM
+    // ciphertext and tag under the SHA-256 of the config's VpnSecretKey.
+    if (method == "StartVpn" && (string?)config["VpnSecretKey"] is { } secretKey)
+        foreach (var field in new[] { "VpnMasterKey", "VpnMasterPassword" })
+            if ((string?)data[field] is { } secret)
+            {
+                var sealedSecret = new byte[12 + Encoding.UTF8.GetByteCount(secret) + 16];
+                System.Security.Cryptography.RandomNumberGenerator.Fill(sealedSecret.AsSpan(0, 12));
+                using var aes = new System.Security.Cryptography.AesGcm(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(secretKey)), 16);
+                aes.Encrypt(sealedSecret.AsSpan(0, 12), Encoding.UTF8.GetBytes(secret), sealedSecret.AsSpan(12, sealedSecret.Length - 28), sealedSecret.AsSpan(^16));
+                data[field] = Convert.ToBase64String(sealedSecret);
+            }
     foreach (var session in sessions.Values)
         await session.SendToClientAsync(method, data);
     return sessions.IsEmpty ? Results.NotFound() : Results.Ok();

@@ -22,4 +22,6 @@ public sealed class LoggerHelper
 
     /// <summary>Receives every log entry.</summary>
     public Action<LoggerInfo>? OnLogger { get; set; }
+
+    internal void Log(LoggerTypes type, string content) => OnLogger?.Invoke(new LoggerInfo { Type = type, Content = content });
 }

@@ -45,6 +45,8 @@ public class LocaltonetClient
             return;
         }
         ConnectionStatus = ConnectionStatus.Connecting;
+        // A VPN re-establishes its peer connections over the new network.
+        System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += (_, _) => VpnFactory.NotifyNetworkChanged();
         _ = Task.Run(() => RunAsync(apiUri, stopping.Token));
     }
 
