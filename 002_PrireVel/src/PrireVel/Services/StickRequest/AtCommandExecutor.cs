@@ -171,7 +171,9 @@ public class AtCommandExecutor : IDisposable
         try
         {
             var resp = await SendCommandAsync("AT+GMM", 500).ConfigureAwait(false);
-            return resp.Trim();
+            // The model is the reply's line that is neither the command's echo nor the final OK.
+            return resp.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .FirstOrDefault(line => !line.Equals("OK", StringComparison.OrdinalIgnoreCase) && !line.Equals("AT+GMM", StringComparison.OrdinalIgnoreCase)) ?? string.Empty;
         }
         catch { return string.Empty; }
     }
