@@ -106,7 +106,7 @@ internal sealed class FrameMultiplexer(Stream link, Action<string, Stream> opene
     }
 
     /// <summary>One public client's stream; disposing it sends Fin.</summary>
-    private sealed class Channel(FrameMultiplexer owner, uint id) : Stream
+    private sealed class Channel(FrameMultiplexer owner, uint id) : DuplexStream
     {
         private readonly Queue<byte[]> received = new();
         private int offset, unread;
@@ -231,14 +231,7 @@ internal sealed class FrameMultiplexer(Stream link, Action<string, Stream> opene
 
         public override void Write(byte[] buffer, int offset, int count) => WriteAsync(buffer, offset, count).GetAwaiter().GetResult();
 
-        public override bool CanRead => true;
-        public override bool CanWrite => true;
-        public override bool CanSeek => false;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
         public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
 
         protected override void Dispose(bool disposing)
         {

@@ -1,6 +1,5 @@
 using Kcp;
 using PrireVel.Event;
-using PrireVel.Interfaces;
 using PrireVel.Models;
 using PrireVel.Networking;
 
@@ -10,17 +9,13 @@ namespace PrireVel.Connections;
 /// V4 tunnel: the V3 frames over a KCP session on UDP to the server's KCP port, or to the local
 /// bridge that stands for it when datagrams are routed through a proxy or the HTTPS gateway.
 /// </summary>
-public sealed class KcpClientAcceptor : IClientAcceptor
+public sealed class KcpClientAcceptor : RelayAcceptor
 {
-    private readonly CancellationTokenSource stopping = new();
-
     public event EventHandler<MultiPlexingChannelEventArgs>? _multiPlexingChannelEventArgs;
 
-    public Action OnDispose { get; set; } = () => { };
-
-    public void Start(ClientRelayPort clientRelayPort, CancellationToken cancellationToken)
+    public override void Start(ClientRelayPort clientRelayPort, CancellationToken cancellationToken)
     {
-        var token = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, stopping.Token).Token;
+        var token = UntilStopped(cancellationToken);
         _ = RelayLink.KeepAsync(clientRelayPort, nameof(KcpClientAcceptor), async linkToken =>
         {
             var info = clientRelayPort.ConnectionInfo;
@@ -49,13 +44,5 @@ public sealed class KcpClientAcceptor : IClientAcceptor
                 throw;
             }
         }, token);
-    }
-
-    public void Stop() => stopping.Cancel();
-
-    public void Dispose()
-    {
-        Stop();
-        OnDispose();
     }
 }

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Quic;
 using System.Net.Security;
 using PrireVel.Event;
-using PrireVel.Interfaces;
 using PrireVel.Models;
 using PrireVel.Networking;
 
@@ -13,19 +12,15 @@ namespace PrireVel.Connections;
 /// stream of the client's, and every public client is a stream the server opens, starting with
 /// the client's IP as a line.
 /// </summary>
-public sealed class QuicClientConnection : IClientAcceptor
+public sealed class QuicClientConnection : RelayAcceptor
 {
-    private readonly CancellationTokenSource stopping = new();
-
     public event EventHandler<MultiPlexingChannelEventArgs>? _quicChannelEventArgs;
 
-    public Action OnDispose { get; set; } = () => { };
-
-    public void Start(ClientRelayPort clientRelayPort, CancellationToken cancellationToken)
+    public override void Start(ClientRelayPort clientRelayPort, CancellationToken cancellationToken)
     {
         if (!QuicConnection.IsSupported)
             throw new PlatformNotSupportedException("QUIC is not available on this machine (msquic is missing).");
-        var token = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, stopping.Token).Token;
+        var token = UntilStopped(cancellationToken);
         _ = RelayLink.KeepAsync(clientRelayPort, nameof(QuicClientConnection), linkToken => RunAsync(clientRelayPort, linkToken), token);
     }
 
@@ -79,13 +74,5 @@ public sealed class QuicClientConnection : IClientAcceptor
                 }, token);
             }
         }
-    }
-
-    public void Stop() => stopping.Cancel();
-
-    public void Dispose()
-    {
-        Stop();
-        OnDispose();
     }
 }

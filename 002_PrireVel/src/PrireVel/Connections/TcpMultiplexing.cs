@@ -1,5 +1,4 @@
 using PrireVel.Event;
-using PrireVel.Interfaces;
 using PrireVel.Models;
 
 namespace PrireVel.Connections;
@@ -7,17 +6,13 @@ namespace PrireVel.Connections;
 /// <summary>
 /// V3 tunnel: every public client is a stream multiplexed on one TCP connection.
 /// </summary>
-public sealed class TcpMultiplexing : IClientAcceptor
+public sealed class TcpMultiplexing : RelayAcceptor
 {
-    private readonly CancellationTokenSource stopping = new();
-
     public event EventHandler<MultiPlexingChannelEventArgs>? _multiPlexingChannelEventArgs;
 
-    public Action OnDispose { get; set; } = () => { };
-
-    public void Start(ClientRelayPort clientRelayPort, CancellationToken cancellationToken)
+    public override void Start(ClientRelayPort clientRelayPort, CancellationToken cancellationToken)
     {
-        var token = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, stopping.Token).Token;
+        var token = UntilStopped(cancellationToken);
         _ = RelayLink.KeepAsync(clientRelayPort, nameof(TcpMultiplexing), async linkToken =>
         {
             await using var link = await RelayLink.ConnectAsync(clientRelayPort, linkToken).ConfigureAwait(false);
@@ -33,13 +28,5 @@ public sealed class TcpMultiplexing : IClientAcceptor
                 throw;
             }
         }, token);
-    }
-
-    public void Stop() => stopping.Cancel();
-
-    public void Dispose()
-    {
-        Stop();
-        OnDispose();
     }
 }

@@ -1,6 +1,5 @@
 using System.Net.Sockets;
 using PrireVel.Event;
-using PrireVel.Interfaces;
 using PrireVel.Models;
 
 namespace PrireVel.Connections;
@@ -10,17 +9,13 @@ namespace PrireVel.Connections;
 /// all times; the server hands it a public client by writing the client's IP as a line, and from
 /// then on it carries that client's bytes.
 /// </summary>
-public sealed class TcpNonMulti : IClientAcceptor
+public sealed class TcpNonMulti : RelayAcceptor
 {
-    private readonly CancellationTokenSource stopping = new();
-
     public event EventHandler<NonMultiStreamEventArgs>? _nonMultiStreamEventArgs;
 
-    public Action OnDispose { get; set; } = () => { };
-
-    public void Start(ClientRelayPort clientRelayPort, CancellationToken cancellationToken)
+    public override void Start(ClientRelayPort clientRelayPort, CancellationToken cancellationToken)
     {
-        var token = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, stopping.Token).Token;
+        var token = UntilStopped(cancellationToken);
         _ = RelayLink.KeepAsync(clientRelayPort, nameof(TcpNonMulti), async linkToken =>
         {
             NetworkStream stream = await RelayLink.ConnectAsync(clientRelayPort, linkToken).ConfigureAwait(false);
@@ -40,13 +35,5 @@ public sealed class TcpNonMulti : IClientAcceptor
                 throw;
             }
         }, token);
-    }
-
-    public void Stop() => stopping.Cancel();
-
-    public void Dispose()
-    {
-        Stop();
-        OnDispose();
     }
 }

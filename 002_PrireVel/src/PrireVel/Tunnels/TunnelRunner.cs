@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using PrireVel.Connections;
+using PrireVel.Interfaces;
 using PrireVel.Models;
 using PrireVel.Networking;
 using PrireVel.Tunnels.Helpers;
@@ -219,11 +220,11 @@ internal static class TunnelRunner
     }
 
     /// <summary>
-    /// Starts the tunnel's VLESS REALITY server: for a client-relay tunnel on this machine at
-    /// ServerIp:ServerListenerPort, otherwise on a loopback port that the public streams are
-    /// forwarded to, which it returns.
+    /// Starts the tunnel's VLESS REALITY server until the token is cancelled: for a client-relay
+    /// tunnel on this machine at ServerIp:ServerListenerPort, otherwise on a loopback port that the
+    /// public streams are forwarded to, which it returns. An egress, if given, opens its outbound legs.
     /// </summary>
-    private static int StartReality(ClientRelayPort tunnel, bool clientRelay, CancellationToken token)
+    internal static int StartReality(ClientRelayPort tunnel, bool clientRelay, CancellationToken token, IProxyEgress? egress = null)
     {
         var settings = tunnel.Reality ?? throw new InvalidOperationException("The tunnel has no REALITY settings.");
         if (!Guid.TryParse(tunnel.BasicAuthenticationPassword, out var userId))
@@ -239,7 +240,8 @@ internal static class TunnelRunner
         }
         var server = new RealityServer(new VlessServerOptions
         {
-            Reality = settings, ListenInterface = address.ToString(), ClientRelayPort = tunnel, IsClientRelay = clientRelay, UserId = userId
+            Reality = settings, ListenInterface = address.ToString(), ClientRelayPort = tunnel, IsClientRelay = clientRelay, UserId = userId,
+            ProxyEgress = egress
         }, new Logger());
         token.Register(server.Dispose);
         _ = server.StartAsync(token);

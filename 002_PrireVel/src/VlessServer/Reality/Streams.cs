@@ -1,21 +1,8 @@
 using System.Net.Sockets;
 using Org.BouncyCastle.Tls;
+using PrireVel.Helpers;
 
 namespace VlessServer.Reality;
-
-/// <summary>
-/// A readable and writable stream without a position, the base of the streams below.
-/// </summary>
-public abstract class DuplexStream : Stream
-{
-    public override bool CanRead => true;
-    public override bool CanSeek => false;
-    public override bool CanWrite => true;
-    public override long Length => throw new NotSupportedException();
-    public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-    public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-    public override void SetLength(long value) => throw new NotSupportedException();
-}
 
 /// <summary>
 /// Replays bytes already read from <c>inner</c>, then reads on from it; never disposes it, since
@@ -60,14 +47,18 @@ public class PrefixedStream : DuplexStream
         else read = inner.Read(buffer, offset, count);
         lock (record)
         {
-            for (var i = offset; i < offset + read; i++)
+            // Up to the header's end, then up to the record's end, so a read that runs into the
+            // next record starts it afresh.
+            for (var position = offset; position < offset + read;)
             {
                 if (record.Count == recordLength)
                 {
                     record.Clear();
                     recordLength = -1;
                 }
-                record.Add(buffer[i]);
+                var take = Math.Min((recordLength < 0 ? 5 : recordLength) - record.Count, offset + read - position);
+                record.AddRange(buffer.AsSpan(position, take));
+                position += take;
                 if (record.Count == 5) recordLength = 5 + (record[3] << 8 | record[4]);
             }
         }

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using PrireVel.Helpers;
 
 namespace Localtonet.HttpTransport;
 
@@ -11,7 +12,7 @@ namespace Localtonet.HttpTransport;
 /// session. A refused exchange throws an IOException that carries the operation and the HTTP
 /// status under the Localtonet.HttpTransport.* data keys.
 /// </summary>
-internal sealed class HttpDuplexStream : Stream, IHttpTransportHalfClose
+internal sealed class HttpDuplexStream : DuplexStream, IHttpTransportHalfClose
 {
     private const string OperationKey = "Localtonet.HttpTransport.Operation", StatusKey = "Localtonet.HttpTransport.StatusCode";
     private readonly HttpClient http;
@@ -125,16 +126,9 @@ internal sealed class HttpDuplexStream : Stream, IHttpTransportHalfClose
     public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) =>
         WriteAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
 
-    public override bool CanRead => true;
-    public override bool CanSeek => false;
-    public override bool CanWrite => true;
-    public override long Length => throw new NotSupportedException();
-    public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
     public override void Flush() { }
     public override int Read(byte[] buffer, int offset, int count) => ReadAsync(buffer, offset, count).GetAwaiter().GetResult();
     public override void Write(byte[] buffer, int offset, int count) => WriteAsync(buffer, offset, count).GetAwaiter().GetResult();
-    public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-    public override void SetLength(long value) => throw new NotSupportedException();
 
     /// <summary>Aborts pending reads and writes and deletes the session; safe to call again.</summary>
     protected override void Dispose(bool disposing)

@@ -34,16 +34,7 @@ public static class PoolAgentIngress
     public static async Task<bool> TryTcpAsync(ClientRelayPort port, Stream stream, IPEndPoint remote, CancellationToken token)
     {
         if (!routes.TryGetValue(port.UserDomainGuidId, out var ingress)) return false;
-        await using var flow = await ingress.OpenAsync("tcp", remote, token).ConfigureAwait(false);
-        using var either = CancellationTokenSource.CreateLinkedTokenSource(token);
-        try
-        {
-            await Task.WhenAny(stream.CopyToAsync(flow, either.Token), flow.CopyToAsync(stream, either.Token)).ConfigureAwait(false);
-        }
-        finally
-        {
-            either.Cancel();
-        }
+        await PoolBackendAdapter.PipeAsync(stream, await ingress.OpenAsync("tcp", remote, token).ConfigureAwait(false), token).ConfigureAwait(false);
         return true;
     }
 

@@ -6,10 +6,8 @@ using Localtonet.TunnelPools;
 using Localtonet.TunnelPools.Transport;
 using PrireVel.Interfaces;
 using PrireVel.Models;
+using PrireVel.Tunnels;
 using PrireVel.Tunnels.Helpers;
-using VlessServer.Configuration;
-using VlessServer.Core;
-using VlessServer.Utilities;
 
 namespace PrireVel.Services.TunnelPools;
 
@@ -33,7 +31,6 @@ public sealed class PoolBackendAdapter : IAsyncDisposable
     private readonly CancellationTokenSource stopping;
     private ShadowSocksHelper? shadowsocks;
     private HttpProxyHelper? httpProxy;
-    private RealityServer? reality;
     private int realityPort;
 
     private PoolBackendAdapter(StartPoolBackend start, ClientRelayPort tunnel, CancellationToken token)
@@ -71,18 +68,8 @@ public sealed class PoolBackendAdapter : IAsyncDisposable
                 adapter.httpProxy = new HttpProxyHelper(tunnel, lifetime, false, adapter.egress);
                 break;
             case ProxyVlessReality:
-                var settings = tunnel.Reality ?? throw new TunnelBackendException("pool-invalid-command", "The backend has no REALITY settings.");
-                if (!Guid.TryParse(tunnel.BasicAuthenticationPassword, out var userId))
-                    throw new TunnelBackendException("pool-invalid-command", "The backend's VLESS user id is not a UUID.");
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                settings.Port = adapter.realityPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                adapter.reality = new RealityServer(new VlessServerOptions
-                {
-                    Reality = settings, ListenInterface = IPAddress.Loopback.ToString(), ClientRelayPort = tunnel, ProxyEgress = adapter.egress, UserId = userId
-                }, new Logger());
-                _ = adapter.reality.StartAsync(lifetime);
+                try { adapter.realityPort = TunnelRunner.StartReality(tunnel, false, lifetime, adapter.egress); }
+                catch (InvalidOperationException ex) { throw new TunnelBackendException("pool-invalid-command", ex.Message); }
                 break;
         }
         return Task.FromResult(adapter);
@@ -109,7 +96,7 @@ public sealed class PoolBackendAdapter : IAsyncDisposable
             }
             if (shadowsocks != null) await shadowsocks.StartAsync(flow.ClientIp, flow.Stream, token).ConfigureAwait(false);
             else if (httpProxy != null) await httpProxy.HandleTCPRequestAsync(flow.ClientIp, flow.Stream, token).ConfigureAwait(false);
-            else if (reality != null) await PipeAsync(flow.Stream, await ConnectLocalAsync(IPAddress.Loopback.ToString(), realityPort, token).ConfigureAwait(false), token).ConfigureAwait(false);
+            else if (realityPort > 0) await PipeAsync(flow.Stream, await ConnectLocalAsync(IPAddress.Loopback.ToString(), realityPort, token).ConfigureAwait(false), token).ConfigureAwait(false);
             else if (start.ProtocolType == Tcp) await PipeAsync(flow.Stream, await egress.ConnectAsync(LocalHost, LocalPort, token).ConfigureAwait(false), token).ConfigureAwait(false);
         }
     }
@@ -168,15 +155,15 @@ public sealed class PoolBackendAdapter : IAsyncDisposable
         }
     }
 
-    /// <summary>Copies both ways; the first side to end ends the flow.</summary>
-    private static async Task PipeAsync(Stream flow, Stream target, CancellationToken token)
+    /// <summary>Copies both ways until the first side ends; then the target is disposed.</summary>
+    internal static async Task PipeAsync(Stream client, Stream target, CancellationToken token)
     {
         await using (target)
         {
             using var either = CancellationTokenSource.CreateLinkedTokenSource(token);
             try
             {
-                await Task.WhenAny(flow.CopyToAsync(target, either.Token), target.CopyToAsync(flow, either.Token)).ConfigureAwait(false);
+                await Task.WhenAny(client.CopyToAsync(target, either.Token), target.CopyToAsync(client, either.Token)).ConfigureAwait(false);
             }
             finally
             {
@@ -206,7 +193,6 @@ public sealed class PoolBackendAdapter : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         stopping.Cancel();
-        reality?.Dispose();
         if (shadowsocks != null) await shadowsocks.DisposeAsync().ConfigureAwait(false);
         egress.Dispose();
         scope.Dispose();
