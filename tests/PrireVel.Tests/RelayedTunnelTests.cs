@@ -137,6 +137,37 @@ public class RelayedTunnelTests(RelayedTunnels tunnels) : IClassFixture<RelayedT
     }
 
     [Fact]
+    public async Task A_connect_tunnel_ends_when_either_side_closes()
+    {
+        var upstream = new TcpListener(IPAddress.Loopback, 0);
+        upstream.Start();
+        var connect = $"CONNECT 127.0.0.1:{((IPEndPoint)upstream.LocalEndpoint).Port} HTTP/1.1\r\n\r\n";
+        using var ends = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        try
+        {
+            // The upstream answers and closes: the client gets the answer, then the end.
+            await using (var client = await ConnectAsync("V3"))
+            {
+                await client.WriteAsync(Encoding.ASCII.GetBytes(connect), ends.Token);
+                using (var server = await upstream.AcceptTcpClientAsync(ends.Token))
+                    await server.GetStream().WriteAsync("bye"u8.ToArray(), ends.Token);
+                Assert.EndsWith("\r\n\r\nbye", await new StreamReader(client, Encoding.Latin1).ReadToEndAsync(ends.Token));
+            }
+
+            // The client closes: the idle upstream is closed too.
+            var closing = await ConnectAsync("V3");
+            Assert.StartsWith("HTTP/1.1 200", await ExchangeAsync(closing, connect, "\r\n\r\n"));
+            using var idle = await upstream.AcceptTcpClientAsync(ends.Token);
+            await closing.DisposeAsync();
+            Assert.Equal(0, await idle.GetStream().ReadAsync(new byte[1], ends.Token));
+        }
+        finally
+        {
+            upstream.Stop();
+        }
+    }
+
+    [Fact]
     public async Task A_tcp_tunnel_carries_an_echo()
     {
         await using var stream = await ConnectAsync("tcp");

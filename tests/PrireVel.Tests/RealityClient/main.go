@@ -42,6 +42,7 @@ func main() {
 	mode := flag.String("mode", "tcp", "tcp, udp, mux or vision")
 	target := flag.String("target", "", "IPv4:port the server relays to")
 	payload := flag.String("payload", "hello", "bytes to send")
+	stall := flag.String("stall", "", "mux: IPv4:port of a session opened first, whose connect does not finish")
 	flag.Parse()
 
 	conn, err := net.DialTimeout("tcp", *server, 10*time.Second)
@@ -119,6 +120,13 @@ func main() {
 		request = append(append(request, address...), byte(len(data)>>8), byte(len(data)))
 		request = append(request, data...)
 	case "mux":
+		if *stall != "" {
+			// New TCP session 2 to the stalling target, with no data.
+			stallHost, stallPort, _ := net.SplitHostPort(*stall)
+			p, _ := strconv.Atoi(stallPort)
+			meta := append([]byte{0, 2, 1, 0, 1, byte(p >> 8), byte(p), 1}, net.ParseIP(stallHost).To4()...)
+			request = append(append(request, 0, byte(len(meta))), meta...)
+		}
 		// New TCP session 1 to the target with the payload, as Mux.Cool frames it.
 		meta := append([]byte{0, 1, 1, 1, 1}, address...)
 		request = append(request, byte(len(meta)>>8), byte(len(meta)))

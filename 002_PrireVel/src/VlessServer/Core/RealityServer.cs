@@ -68,7 +68,7 @@ public class RealityServer : IDisposable
                 var clientIp = client.Client.RemoteEndPoint is IPEndPoint ep ? ep.Address.ToString() : "unknown";
 
                 // Counted before Task.Run so the finally block always balances it, whichever path
-                // handles the client.
+                // handles the client. The task takes no token, so it always runs to that finally.
                 Interlocked.Increment(ref _activeConnections);
                 _ = Task.Run(async () =>
                 {
@@ -105,7 +105,7 @@ public class RealityServer : IDisposable
                         catch { }
                         client.Dispose();
                     }
-                }, _cts.Token);
+                });
             }
             catch (OperationCanceledException)
             {

@@ -201,7 +201,11 @@ namespace VlessServer.Relay
 
                     case 0x03: // End
                         offset = frameEnd;
-                        HandleEndSession(sessionId);
+                        // An End behind a running connect waits for it and the data queued before.
+                        if (_sessions.TryGetValue(sessionId, out var ending) && !ending.Connecting.IsCompleted)
+                            ending.Connecting = ending.Connecting.ContinueWith(_ => HandleEndSession(ending), TaskScheduler.Default);
+                        else
+                            HandleEndSession(sessionId);
                         if (hasData) SkipData(buf, ref offset, length);
                         continue;
 
@@ -255,32 +259,47 @@ namespace VlessServer.Relay
                         }
                         else if (!s.IsUdp)
                         {
-                            var portal = _options?.ClientRelayPort;
-                            if (_options?.ProxyEgress != null)
+                            // The connect runs beside the frame loop, so a slow target holds up
+                            // only this session: its data and its End wait on Connecting, and the
+                            // other sessions' frames go on.
+                            s.Connecting = Task.Run(async () =>
                             {
-                                s.TargetStream = await _options.ProxyEgress.ConnectAsync(host, port, ct).ConfigureAwait(false);
-                            }
-                            else if (portal?.UpstreamEnabled == true)
-                            {
-                                s.UpstreamProxy = UpstreamHelper.CreateUpstream(portal, null);
-                                // A literal IP is passed as an address with an empty domain.
-                                // Anything else is passed as a domain with a null address.
-                                var ip = IPAddress.TryParse(host, out var parsedIp) ? parsedIp : null;
-                                var domain = ip == null ? host : string.Empty;
-                                s.TargetStream = await s.UpstreamProxy.ConnectAsync(ip, domain, port, ct);
-                            }
-                            else
-                            {
-                                s.TcpClient = portal != null
-                                    ? MySocket.GetTcpClient(portal.UserDomainGuidId, null)
-                                    : new TcpClient();
-                                s.TcpClient.NoDelay = true;
-                                s.TcpClient.ReceiveBufferSize = 65536;
-                                s.TcpClient.SendBufferSize = 65536;
-                                await s.TcpClient.ConnectAsync(host, port, ct);
-                                s.TargetStream = s.TcpClient.GetStream();
-                            }
-                            _ = RelayTcpResponsesAsync(s, ct);
+                                try
+                                {
+                                    using var connect = CancellationTokenSource.CreateLinkedTokenSource(ct, s.Closed);
+                                    var portal = _options?.ClientRelayPort;
+                                    if (_options?.ProxyEgress != null)
+                                    {
+                                        s.TargetStream = await _options.ProxyEgress.ConnectAsync(host, port, connect.Token).ConfigureAwait(false);
+                                    }
+                                    else if (portal?.UpstreamEnabled == true)
+                                    {
+                                        s.UpstreamProxy = UpstreamHelper.CreateUpstream(portal, null);
+                                        // A literal IP is passed as an address with an empty domain.
+                                        // Anything else is passed as a domain with a null address.
+                                        var ip = IPAddress.TryParse(host, out var parsedIp) ? parsedIp : null;
+                                        var domain = ip == null ? host : string.Empty;
+                                        s.TargetStream = await s.UpstreamProxy.ConnectAsync(ip, domain, port, connect.Token);
+                                    }
+                                    else
+                                    {
+                                        s.TcpClient = portal != null
+                                            ? MySocket.GetTcpClient(portal.UserDomainGuidId, null)
+                                            : new TcpClient();
+                                        s.TcpClient.NoDelay = true;
+                                        s.TcpClient.ReceiveBufferSize = 65536;
+                                        s.TcpClient.SendBufferSize = 65536;
+                                        await s.TcpClient.ConnectAsync(host, port, connect.Token);
+                                        s.TargetStream = s.TcpClient.GetStream();
+                                    }
+                                    _ = RelayTcpResponsesAsync(s, ct);
+                                }
+                                catch (Exception ex)
+                                {
+                                    _logger?.Debug($"Mux session {sessionId} connect failed: {ex.Message}");
+                                    HandleEndSession(s);
+                                }
+                            });
                         }
                     }
                     catch (Exception ex)
@@ -295,7 +314,8 @@ namespace VlessServer.Relay
                     offset += 2;
                     if (dataLen <= 0) continue;
                     if (offset + dataLen > length) { offset = frameStart; break; }
-                    await ForwardDataToSession(s, buf, offset, dataLen, ct);
+                    if (!QueueBehindConnect(s, buf, offset, dataLen, ct))
+                        await ForwardDataToSession(s, buf, offset, dataLen, ct);
                     offset += dataLen;
                     continue;
                 }
@@ -363,7 +383,7 @@ namespace VlessServer.Relay
                                 _logger?.Debug($"Mux session {sessionId}: no UDP destination");
                             }
                         }
-                        else if (!session.IsUdp)
+                        else if (!session.IsUdp && !QueueBehindConnect(session, buf, offset, dataLen, ct))
                         {
                             var stream = session.TargetStream ?? session.TcpClient?.GetStream();
                             if (stream != null)
@@ -395,6 +415,19 @@ namespace VlessServer.Relay
             // The skip is clamped to the buffered bytes, so offset never passes length even when
             // the declared length runs beyond it.
             offset += 2 + Math.Min(skip, length - offset - 2);
+        }
+
+        /// <summary>
+        /// Data for a session whose connect is still running is copied and written after the
+        /// connect and what was queued before it, off the frame loop. Returns false, for the
+        /// caller to write it now, once the connect is done.
+        /// </summary>
+        private bool QueueBehindConnect(MuxSession session, byte[] buf, int offset, int dataLen, CancellationToken ct)
+        {
+            if (session.Connecting.IsCompleted) return false;
+            var data = buf.AsSpan(offset, dataLen).ToArray();
+            session.Connecting = session.Connecting.ContinueWith(_ => ForwardDataToSession(session, data, 0, data.Length, ct), TaskScheduler.Default).Unwrap();
+            return true;
         }
 
         private async Task ForwardDataToSession(MuxSession session, byte[] buf, int offset, int dataLen,

@@ -18,6 +18,8 @@ internal sealed class MuxSession : IDisposable
     public ConcurrentDictionary<string, IProxyUdpSession> EgressUdp { get; } = new();
     public IUpstreamProxy? UpstreamProxy { get; set; }
     public IPEndPoint? RemoteEndPoint { get; }
+    /// <summary>A TCP session's connect and the writes queued behind it.</summary>
+    public Task Connecting { get; set; } = Task.CompletedTask;
     public CancellationToken Closed => _closed.Token;
 
     private readonly CancellationTokenSource _closed = new();

@@ -129,7 +129,8 @@ namespace PrireVel.Tunnels.Helpers
         /// Handles one client connection from first header byte to close. The handshake token
         /// expires 30 s after entry and covers the header read, the auth replies, the CONNECT 200
         /// and forwarding the rewritten request. The relay token has no timeout and ends only with
-        /// the agent token, the connection token or the finally block.
+        /// the agent token, the connection token, the end of either relay direction or the
+        /// finally block.
         /// </summary>
         public async Task HandleTCPRequestAsync(string clientIp, Stream clientStream, CancellationToken connectionToken)
         {
@@ -356,8 +357,8 @@ namespace PrireVel.Tunnels.Helpers
                     // or other traffic after it sees this reply.
                     await WriteResponseAsync(clientStream, Response200, ctsHandshake.Token).ConfigureAwait(false);
 
-                    // Both directions share ctsRelay and run until each ends. The call returns
-                    // only when both loops have exited.
+                    // Both directions share ctsRelay, and the first to end cancels the other.
+                    // The call returns only when both loops have exited.
                     await Task.WhenAll(
                         RelayAsync(serverStream, clientStream, _dlLimiter, ctsRelay, false),
                         RelayAsync(clientStream, serverStream, _ulLimiter, ctsRelay, true)
@@ -805,7 +806,13 @@ namespace PrireVel.Tunnels.Helpers
                         Interlocked.Add(ref _byteCountDown, written);
                 }
             }
-            finally { ArrayPool<byte>.Shared.Return(buf); }
+            finally
+            {
+                // Either side's end ends the relay, so a client that closes leaves no idle
+                // upstream open, and an upstream that closes is passed on to the client.
+                try { ctsRelay.Cancel(); } catch { }
+                ArrayPool<byte>.Shared.Return(buf);
+            }
         }
 
         // ------------------------------------------------------------------ //

@@ -549,6 +549,11 @@ public class ShadowSocksHelper : IAsyncDisposable
                 {
                     return;
                 }
+                catch (ObjectDisposedException)
+                {
+                    // StopAsync closed the UDP server.
+                    return;
+                }
                 catch
                 {
                 }
@@ -685,12 +690,24 @@ public class ShadowSocksHelper : IAsyncDisposable
                 if (!_activeUdpAssociations.TryGetValue(assocKey, out var state))
                 {
                     var upstreamProxy = UpstreamHelper.CreateUpstream(_clientRelayPortMain);
-                    var (relayEp, lifetime) = await upstreamProxy.CreateUdpAssociateAsync(ct).ConfigureAwait(false);
+                    IPEndPoint relayEp;
+                    IDisposable lifetime;
+                    try
+                    {
+                        (relayEp, lifetime) = await upstreamProxy.CreateUdpAssociateAsync(ct).ConfigureAwait(false);
+                    }
+                    catch
+                    {
+                        // A refused association leaves no upstream proxy behind.
+                        await upstreamProxy.DisposeAsync().ConfigureAwait(false);
+                        throw;
+                    }
 
                     // Inside a pool network scope, the socket comes from MySocket; otherwise a
-                    // plain UdpClient is used.
+                    // plain UdpClient is used. Either is bound, as the receive loop below may
+                    // start before the first send.
                     var relayClient = PoolNetworkScope.Current is null
-                        ? new UdpClient()
+                        ? new UdpClient(0, relayEp.AddressFamily)
                         : MySocket.GetUdpClient(null);
 
                     state = new UpstreamUdpState
