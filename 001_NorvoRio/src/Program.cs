@@ -172,7 +172,12 @@ internal static class Program
                 return 0;
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            // An install that fails ends here with its reason, not as a console client.
+            AnsiConsole.MarkupLine($"[red]{Markup.Escape(ex.Message)}[/]");
+            return 1;
+        }
 
         if (arguments.TryGetValue("--iamservice", out _))
         {
@@ -259,7 +264,12 @@ internal static class Program
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // A client that cannot start says why and ends instead of waiting with nothing running.
+                AnsiConsole.MarkupLine($"[red]{Markup.Escape(ex.Message)}[/]");
+                return 1;
+            }
 
             /// HANDLE THE CLOSING LOGIC
             Console.CancelKeyPress += (s, e) =>

@@ -248,12 +248,14 @@ namespace NorvoRio
                 string vpnName = Markup.Escape(tuntapClientStore.Info?.Name ?? "");
                 string vpnIp = Markup.Escape(tuntapClientStore.Info?.IP?.ToString() ?? "");
 
+                // In USB device mode an empty device cell keeps the VPN's cells under their columns.
+                string[] device = StaticValues.isUsbDeviceMode ? [""] : [];
                 // A Normal tunnel status without admin rights is shown as an error, because the
                 // status alone would not tell the user why the VPN is not working.
                 if (tuntapTransfer.Status == TuntapStatus.Normal && !StaticValues.IsAdmin)
-                    table.AddRow(vpnName, "VPN", vpnIp, "", "", $"[{_ui.Err}]Admin rights required.[/]");
+                    table.AddRow([vpnName, "VPN", .. device, vpnIp, "", "", $"[{_ui.Err}]Admin rights required.[/]"]);
                 else
-                    table.AddRow(vpnName, "VPN", vpnIp, "", "", Markup.Escape(tuntapTransfer.Status.ToString()));
+                    table.AddRow([vpnName, "VPN", .. device, vpnIp, "", "", Markup.Escape(tuntapTransfer.Status.ToString())]);
                 table.AddEmptyRow();
             }
 
@@ -280,13 +282,16 @@ namespace NorvoRio
 
                         if (proto == "http")
                         {
-                            table.AddRow(
-                                EscapeSafe(item.Https),
-                                "HTTP/s",
-                                EscapeSafe(item.LocalIp),
-                                PortSafe(item.Port),
-                                PingSafe(item.Ping),
-                                tunnelStatus);
+                            if (StaticValues.isUsbDeviceMode)
+                                table.AddRow(EscapeSafe(item.Https), "HTTP/s", EscapeSafe(item.Device?.Name ?? ""), EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), tunnelStatus);
+                            else
+                                table.AddRow(
+                                    EscapeSafe(item.Https),
+                                    "HTTP/s",
+                                    EscapeSafe(item.LocalIp),
+                                    PortSafe(item.Port),
+                                    PingSafe(item.Ping),
+                                    tunnelStatus);
                         }
                         else if (proto == "proxyhttp")
                         {                            
@@ -321,7 +326,10 @@ namespace NorvoRio
                         }
                         else if (proto == "fileserver")
                         {
-                            table.AddRow(EscapeSafe(item.Https), "FileServer", "", "", PingSafe(item.Ping), tunnelStatus);
+                            if (StaticValues.isUsbDeviceMode)
+                                table.AddRow(EscapeSafe(item.Https), "FileServer", EscapeSafe(item.Device?.Name ?? ""), "", "", PingSafe(item.Ping), tunnelStatus);
+                            else
+                                table.AddRow(EscapeSafe(item.Https), "FileServer", "", "", PingSafe(item.Ping), tunnelStatus);
                         }
                         else if (proto.Contains("clientrelay"))
                         {
@@ -346,7 +354,10 @@ namespace NorvoRio
                             }
                             else if (proto == "clientrelay_http")
                             {                                
-                                table.AddRow(EscapeSafe(item.Http), "LocalHTTP 80/443", EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), "OK");
+                                if (StaticValues.isUsbDeviceMode)
+                                    table.AddRow(EscapeSafe(item.Http), "LocalHTTP 80/443", EscapeSafe(item.Device?.Name ?? ""), EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), "OK");
+                                else
+                                    table.AddRow(EscapeSafe(item.Http), "LocalHTTP 80/443", EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), "OK");
 
                             }
                             else
@@ -354,7 +365,10 @@ namespace NorvoRio
                                 // Fallback label from the protocol name, e.g. "clientrelay_tcp"
                                 // becomes "LocalTCP".
                                 string displayType = "Local" + proto.Replace("clientrelay_", "", StringComparison.OrdinalIgnoreCase).ToUpperInvariant();
-                                table.AddRow(EscapeSafe($"{displayHost}:{item.ServerListenerPort}"), displayType, EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), tunnelStatus);
+                                if (StaticValues.isUsbDeviceMode)
+                                    table.AddRow(EscapeSafe($"{displayHost}:{item.ServerListenerPort}"), displayType, EscapeSafe(item.Device?.Name ?? ""), EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), tunnelStatus);
+                                else
+                                    table.AddRow(EscapeSafe($"{displayHost}:{item.ServerListenerPort}"), displayType, EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), tunnelStatus);
 
                             }
                         }
@@ -362,7 +376,10 @@ namespace NorvoRio
                         {                            
                             // Any protocol not listed above, such as tcp or udp, is shown
                             // upper-cased with its local endpoint.
-                            table.AddRow(EscapeSafe($"{serverHost}:{item.ServerListenerPort}"), (item.ProtocolType ?? "").ToUpperInvariant(), EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), tunnelStatus);
+                            if (StaticValues.isUsbDeviceMode)
+                                table.AddRow(EscapeSafe($"{serverHost}:{item.ServerListenerPort}"), (item.ProtocolType ?? "").ToUpperInvariant(), EscapeSafe(item.Device?.Name ?? ""), EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), tunnelStatus);
+                            else
+                                table.AddRow(EscapeSafe($"{serverHost}:{item.ServerListenerPort}"), (item.ProtocolType ?? "").ToUpperInvariant(), EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), tunnelStatus);
                         }
 
                         table.AddEmptyRow();
