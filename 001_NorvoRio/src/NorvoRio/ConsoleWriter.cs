@@ -279,19 +279,20 @@ namespace NorvoRio
                         // neither shows an empty host, e.g. ":8080".
                         var serverHost = string.IsNullOrWhiteSpace(item.ServerDomain) ? item.ServerIp : item.ServerDomain;
                         serverHost ??= "";
+                        // In USB device mode the rows below that do not name it themselves take
+                        // the device cell after the protocol, under the UsbDeviceName column.
+                        string[] device = StaticValues.isUsbDeviceMode ? [EscapeSafe(item.Device?.Name ?? "")] : [];
 
                         if (proto == "http")
                         {
-                            if (StaticValues.isUsbDeviceMode)
-                                table.AddRow(EscapeSafe(item.Https), "HTTP/s", EscapeSafe(item.Device?.Name ?? ""), EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), tunnelStatus);
-                            else
-                                table.AddRow(
-                                    EscapeSafe(item.Https),
-                                    "HTTP/s",
-                                    EscapeSafe(item.LocalIp),
-                                    PortSafe(item.Port),
-                                    PingSafe(item.Ping),
-                                    tunnelStatus);
+                            table.AddRow([
+                                EscapeSafe(item.Https),
+                                "HTTP/s",
+                                .. device,
+                                EscapeSafe(item.LocalIp),
+                                PortSafe(item.Port),
+                                PingSafe(item.Ping),
+                                tunnelStatus]);
                         }
                         else if (proto == "proxyhttp")
                         {                            
@@ -326,10 +327,7 @@ namespace NorvoRio
                         }
                         else if (proto == "fileserver")
                         {
-                            if (StaticValues.isUsbDeviceMode)
-                                table.AddRow(EscapeSafe(item.Https), "FileServer", EscapeSafe(item.Device?.Name ?? ""), "", "", PingSafe(item.Ping), tunnelStatus);
-                            else
-                                table.AddRow(EscapeSafe(item.Https), "FileServer", "", "", PingSafe(item.Ping), tunnelStatus);
+                            table.AddRow([EscapeSafe(item.Https), "FileServer", .. device, "", "", PingSafe(item.Ping), tunnelStatus]);
                         }
                         else if (proto.Contains("clientrelay"))
                         {
@@ -354,10 +352,7 @@ namespace NorvoRio
                             }
                             else if (proto == "clientrelay_http")
                             {                                
-                                if (StaticValues.isUsbDeviceMode)
-                                    table.AddRow(EscapeSafe(item.Http), "LocalHTTP 80/443", EscapeSafe(item.Device?.Name ?? ""), EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), "OK");
-                                else
-                                    table.AddRow(EscapeSafe(item.Http), "LocalHTTP 80/443", EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), "OK");
+                                table.AddRow([EscapeSafe(item.Http), "LocalHTTP 80/443", .. device, EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), "OK"]);
 
                             }
                             else
@@ -365,10 +360,7 @@ namespace NorvoRio
                                 // Fallback label from the protocol name, e.g. "clientrelay_tcp"
                                 // becomes "LocalTCP".
                                 string displayType = "Local" + proto.Replace("clientrelay_", "", StringComparison.OrdinalIgnoreCase).ToUpperInvariant();
-                                if (StaticValues.isUsbDeviceMode)
-                                    table.AddRow(EscapeSafe($"{displayHost}:{item.ServerListenerPort}"), displayType, EscapeSafe(item.Device?.Name ?? ""), EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), tunnelStatus);
-                                else
-                                    table.AddRow(EscapeSafe($"{displayHost}:{item.ServerListenerPort}"), displayType, EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), tunnelStatus);
+                                table.AddRow([EscapeSafe($"{displayHost}:{item.ServerListenerPort}"), displayType, .. device, EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), tunnelStatus]);
 
                             }
                         }
@@ -376,10 +368,7 @@ namespace NorvoRio
                         {                            
                             // Any protocol not listed above, such as tcp or udp, is shown
                             // upper-cased with its local endpoint.
-                            if (StaticValues.isUsbDeviceMode)
-                                table.AddRow(EscapeSafe($"{serverHost}:{item.ServerListenerPort}"), (item.ProtocolType ?? "").ToUpperInvariant(), EscapeSafe(item.Device?.Name ?? ""), EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), tunnelStatus);
-                            else
-                                table.AddRow(EscapeSafe($"{serverHost}:{item.ServerListenerPort}"), (item.ProtocolType ?? "").ToUpperInvariant(), EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), tunnelStatus);
+                            table.AddRow([EscapeSafe($"{serverHost}:{item.ServerListenerPort}"), (item.ProtocolType ?? "").ToUpperInvariant(), .. device, EscapeSafe(item.LocalIp), PortSafe(item.Port), PingSafe(item.Ping), tunnelStatus]);
                         }
 
                         table.AddEmptyRow();
