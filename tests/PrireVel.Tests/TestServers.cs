@@ -10,13 +10,28 @@ namespace PrireVel.Tests;
 /// </summary>
 internal static class TestServers
 {
+    private static int lastPort = 20000 + Environment.ProcessId % 100 * 100;
+
+    /// <summary>
+    /// A port free for TCP and UDP, below the ephemeral range, one after another: a port that the
+    /// system hands out (a bind to port 0 or an outgoing connection of a test running beside)
+    /// cannot take it between this call and its use.
+    /// </summary>
     internal static int FreePort()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        while (true)
+        {
+            var port = Interlocked.Increment(ref lastPort);
+            try
+            {
+                using var tcp = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                tcp.Bind(new IPEndPoint(IPAddress.Loopback, port));
+                using var udp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                udp.Bind(new IPEndPoint(IPAddress.Loopback, port));
+                return port;
+            }
+            catch (SocketException) { }
+        }
     }
 
     /// <summary>Starts a program and returns once it accepts TCP connections on the port.</summary>
