@@ -29,7 +29,7 @@ internal static class ProgramRunner
     /// <summary>Starts the program with its input and output redirected, in a HOME of its own.</summary>
     internal static RunningProgram Start(string home, IDictionary<string, string>? environment, params string[] arguments)
     {
-        var start = new ProcessStartInfo("dotnet", [Output("001_NorvoRio/src", "NorvoRio.dll"), .. arguments])
+        var start = new ProcessStartInfo("dotnet", [Output("NorvoRio/src", "NorvoRio.dll"), .. arguments])
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
