@@ -1,5 +1,5 @@
 using System.Net;
-using PrireVel.Games.LittleNightmares;
+using PrireVel.Networking;
 using PrireVel.Services;
 using PrireVel.StaticContent;
 

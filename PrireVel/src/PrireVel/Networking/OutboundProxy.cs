@@ -1,7 +1,6 @@
 using System.Net.Sockets;
 using System.Net;
 using Localtonet.HttpTransport;
-using PrireVel.Games.LittleNightmares;
 
 namespace PrireVel.Networking;
 

@@ -3,7 +3,7 @@ using System.Net.Sockets;
 using PrireVel.Services.TunnelPools;
 using PrireVel.StaticContent;
 
-namespace PrireVel.Games.LittleNightmares;
+namespace PrireVel.Networking;
 
 /// <summary>
 /// Creates the outbound sockets of the tunnels. Inside a pool network scope the scope makes them;
