@@ -906,7 +906,7 @@ public class XtlsVisionRelay
                     {
                         // Detect TLS via pattern: types 20/21/22/23 + version 0x03
                         var b0 = buffer[0];
-                        if ((b0 == 0x16 || b0 == 0x15 || b0 == 0x14 || b0 == 0x17)
+                        if ((b0 == TlsHandshake || b0 == TlsAlert || b0 == TlsChangeCipher || b0 == TlsApplicationData)
                             && buffer[1] == 0x03)
                             d2cIsTls = true;
                     }
@@ -926,7 +926,7 @@ public class XtlsVisionRelay
                         // decides the command only when it arrives in the read that also contains
                         // the first ApplicationData record.
                         bool isTls13 = IsTls13ServerHello(buffer, read);
-                        byte nextCmd = isTls13 ? (byte)2 : (byte)1;
+                        byte nextCmd = isTls13 ? CmdDirect : CmdEnd;
 
                         // When handshake records precede the ApplicationData record, the read goes
                         // out as two frames. The handshake part is sent as CONTINUE and everything
@@ -935,7 +935,7 @@ public class XtlsVisionRelay
                         if (appDataPos > 0)
                         {
                             // Split: outer-TLS → CONTINUE, encrypted section → Direct/Fallback command
-                            await WriteDestFrame(0, 0, appDataPos);
+                            await WriteDestFrame(CmdContinue, 0, appDataPos);
                             await WriteDestFrame(nextCmd, appDataPos, read - appDataPos);
                             _logger.Debug($"Vision d→c: split — cmd=0 + cmd={nextCmd}");
                         }
@@ -970,7 +970,7 @@ public class XtlsVisionRelay
                     else
                     {
                         // Continuation or non-TLS — keep Vision wire frame
-                        await WriteDestFrame(0, 0, read);
+                        await WriteDestFrame(CmdContinue, 0, read);
                     }
                 }
             }
