@@ -331,8 +331,7 @@ namespace NorvoRio
                         }
                         else if (proto.Contains("clientrelay"))
                         {
-                            string clientr = !string.IsNullOrWhiteSpace(item.ServerDomain) ? item.ServerDomain : (item.ServerIp ?? "");
-                            var displayHost = clientr;
+                            string displayHost = !string.IsNullOrWhiteSpace(item.ServerDomain) ? item.ServerDomain : (item.ServerIp ?? "");
 
                             if (proto.Contains("proxysocks"))
                             {

@@ -915,10 +915,10 @@ namespace PrireVel.Tunnels.Helpers
             {
                 // "CONNECT host:port HTTP/1.1"
                 if (requestLine.Length <= 8) return (string.Empty, 0);
-                var rest2 = requestLine.Slice(8); // skip "CONNECT "
-                int sp2 = rest2.IndexOf((byte)' ');
-                if (sp2 > 0) rest2 = rest2.Slice(0, sp2);
-                return SplitHostPortBytes(rest2);
+                var rest = requestLine.Slice(8); // skip "CONNECT "
+                int sp = rest.IndexOf((byte)' ');
+                if (sp > 0) rest = rest.Slice(0, sp);
+                return SplitHostPortBytes(rest);
             }
             else
             {
@@ -926,8 +926,7 @@ namespace PrireVel.Tunnels.Helpers
                 int firstSp = requestLine.IndexOf((byte)' ');
                 if (firstSp > 0)
                 {
-                    var uriPart = requestLine.Slice(firstSp + 1);
-                    var rest = uriPart;
+                    var rest = requestLine.Slice(firstSp + 1);
                     var http = "http://"u8;
                     var https = "https://"u8;
                     int schemeLen = 0;
@@ -999,14 +998,14 @@ namespace PrireVel.Tunnels.Helpers
                 // ("::1", 8080), and "[::1]" gives ("::1", 0).
                 if (closingBracket > 0)
                 {
-                    var host2 = Encoding.ASCII.GetString(hp.Slice(1, closingBracket - 1));
-                    var rest2 = hp[(closingBracket + 1)..];
-                    if (rest2.Length > 1 && rest2[0] == (byte)':')
+                    var host = Encoding.ASCII.GetString(hp.Slice(1, closingBracket - 1));
+                    var rest = hp[(closingBracket + 1)..];
+                    if (rest.Length > 1 && rest[0] == (byte)':')
                     {
-                        if (TryParsePortBytes(rest2[1..], out int p2))
-                            return (host2, p2);
+                        if (TryParsePortBytes(rest[1..], out int p))
+                            return (host, p);
                     }
-                    return (host2, 0);
+                    return (host, 0);
                 }
             }
 
