@@ -33,8 +33,8 @@ namespace PrireVel.Tunnels
             AcceptorHelper.StartAcceptor(
                 clientRelayPortMain,
                 cancellationToken,
-                MultiPlexingChannelEventArgs,
-                NonMultiStreamEventArgs
+                OnMultiPlexingChannel,
+                OnNonMultiStream
             );
 
             // Register cancellation stop.
@@ -55,7 +55,7 @@ namespace PrireVel.Tunnels
             });
         }
 
-        private void MultiPlexingChannelEventArgs(object? sender, Event.MultiPlexingChannelEventArgs? e)
+        private void OnMultiPlexingChannel(object? sender, Event.MultiPlexingChannelEventArgs? e)
         {
             // A null event is ignored; the handler call is not awaited, so this event callback
             // returns without waiting for the request.
@@ -67,7 +67,7 @@ namespace PrireVel.Tunnels
         /// Handles plain stream connections the same way as multiplexed channel connections above,
         /// passing the remote IP and the stream to the helper.
         /// </summary>
-        private void NonMultiStreamEventArgs(object? sender, Event.NonMultiStreamEventArgs? e)
+        private void OnNonMultiStream(object? sender, Event.NonMultiStreamEventArgs? e)
         {
             if (e is not null)
                 _httpProxyHelper.HandleTCPRequestAsync(e.Ip, e.stream);
